@@ -322,13 +322,13 @@ namespace ZenneRia
             // This is a two-entry hub. Each entry opens its own logo dialog, which carries its own
             // lock check.
             ShowW1805Hub(
-                "9.6 " + W1102LeftLogo.T("ManageLogos"),
+                "9.6 " + W1102LeftLogo.T("ManageLogos"), new[] {
                 Tuple.Create<string, EventHandler>(
                     W1102LeftLogo.T("ManageLeft"),
                     delegate { ShowW1103LeftLogoDialog(); }),
                 Tuple.Create<string, EventHandler>(
                     W500Localization.T("Rechtes Logo verwalten"),
-                    delegate { ShowW1703RightLogoDialog(); }));
+                    delegate { ShowW1703RightLogoDialog(); }) });
         }
 
         private void ShowW1103LeftLogoDialog()

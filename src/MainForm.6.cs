@@ -221,48 +221,11 @@ namespace ZenneRia
                 string draftFile = W1703DataSeparation.ValidateLocalCStoragePolicy(
                     Path.Combine(draftRoot, "BW-Flyer-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".eml"),
                     "lokaler Flyer-E-Mail-Entwurf");
-                // The boundary starts with dashes and a random GUID. The dashes cannot occur in
-                // base64 output, so the base64 body and attachment can never contain the boundary
-                // line.
-                string boundary = "----WFLYER" + Guid.NewGuid().ToString("N");
                 string subject = DocumentShareText(languageCode, 1);
                 string introduction = DocumentShareText(languageCode, 2);
-                // The body is base64-encoded so the UTF-8 text in Cyrillic, Greek and accented
-                // languages survives transport. InsertLineBreaks keeps the lines at 76 characters,
-                // within the MIME line limit.
-                string bodyBase64 = Convert.ToBase64String(
-                    Encoding.UTF8.GetBytes(introduction),
-                    Base64FormattingOptions.InsertLineBreaks);
-                string attachmentBase64 = Convert.ToBase64String(
-                    System.IO.File.ReadAllBytes(path),
-                    Base64FormattingOptions.InsertLineBreaks);
-                StringBuilder message = new StringBuilder();
-                // X-Unsent: 1 asks mail programs that honour it to open the .eml as an editable,
-                // unsent draft rather than as a received message.
-                message.AppendLine("X-Unsent: 1");
-                message.AppendLine("To:");
-                message.AppendLine("Subject: " + subject);
-                message.AppendLine("MIME-Version: 1.0");
-                message.AppendLine("Content-Type: multipart/mixed; boundary=\"" + boundary + "\"");
-                message.AppendLine();
-                message.AppendLine("--" + boundary);
-                message.AppendLine("Content-Type: text/plain; charset=utf-8");
-                message.AppendLine("Content-Transfer-Encoding: base64");
-                message.AppendLine();
-                message.AppendLine(bodyBase64);
-                message.AppendLine("--" + boundary);
                 string attachmentName = ExternalDocumentVisibleFileName(path, languageCode);
-                message.AppendLine("Content-Type: application/pdf; name=\"" + attachmentName + "\"");
-                message.AppendLine("Content-Transfer-Encoding: base64");
-                message.AppendLine("Content-Disposition: attachment; filename=\"" + attachmentName + "\"");
-                message.AppendLine();
-                message.AppendLine(attachmentBase64);
-                message.AppendLine("--" + boundary + "--");
-                // Writing without a BOM makes the first header start at the file's first byte.
-                System.IO.File.WriteAllText(
-                    draftFile,
-                    message.ToString(),
-                    new UTF8Encoding(false));
+                // The same draft writer serves the starter exchange and the invitations.
+                W1800Mail.WriteDraft(draftFile, "", subject, introduction, new string[] { path }, new string[] { attachmentName });
                 Process.Start(new ProcessStartInfo(draftFile) { UseShellExecute = true });
                 W500Localization.ShowMessage(
                     W500Localization.ProgramTextForLanguage(

@@ -116,9 +116,10 @@ namespace ZenneRia
                 throw new InvalidDataException("Das Laufwerk für " + (purpose ?? "BW") + " fehlt.");
             DriveInfo drive = new DriveInfo(root);
             DriveType type = drive.DriveType;
-            // Only a fixed drive whose root is C: passes. Removable drives pass only when
-            // allowRemovable is set, and ValidateLocalCStoragePolicy always passes false.
-            bool isFixedC = type == DriveType.Fixed && string.Equals(root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), "C:", StringComparison.OrdinalIgnoreCase);
+            // Only a fixed drive whose root is C: passes; under Mono on Linux the local fixed
+            // root "/" stands for C:. Removable drives pass only when allowRemovable is set, and
+            // ValidateLocalCStoragePolicy always passes false.
+            bool isFixedC = type == DriveType.Fixed && (string.Equals(root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), "C:", StringComparison.OrdinalIgnoreCase) || (Path.DirectorySeparatorChar == '/' && root == "/"));
             if (!isFixedC && !(allowRemovable && type == DriveType.Removable))
                 throw new InvalidDataException("Der Pfad für " + (purpose ?? "BW") + (allowRemovable
                     ? " muss auf dem festen Laufwerk C: oder einem USB-Wechseldatenträger liegen."

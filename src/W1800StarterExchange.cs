@@ -56,6 +56,10 @@ namespace ZenneRia
         public string ExternalMemberId { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
+        /// <summary>
+        /// Display name of the reported shooter as the sending club shows it.
+        /// </summary>
+        public string Member { get; set; }
         public string ClubId { get; set; }
         public string ClubName { get; set; }
         public string Discipline { get; set; }
@@ -99,6 +103,20 @@ namespace ZenneRia
         /// </summary>
         public DateTime CompetitionDate { get; set; }
         public DateTime Deadline { get; set; }
+        /// <summary>
+        /// First and last competition day for events over several days; DateTime.MinValue when
+        /// not given.
+        /// </summary>
+        public DateTime CompetitionFrom { get; set; }
+        public DateTime CompetitionTo { get; set; }
+        public string Location { get; set; }
+        public string Organizer { get; set; }
+        public string SenderName { get; set; }
+        public string ClubId { get; set; }
+        public string ClubName { get; set; }
+        public string Federation { get; set; }
+        public string Discipline { get; set; }
+        public string ClassName { get; set; }
         public string HostClubId { get; set; }
         public string HostClubName { get; set; }
         public string GuestClubId { get; set; }

@@ -10,23 +10,13 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Linq;
+using ThemeDefinition = ZenneRia.W400ThemeManager.ThemeDefinition;
 
 namespace ZenneRia
 {
     internal sealed class W400DashboardForm : Form
     {
         private const string CopyrightBaseText = "© 2026 Fenridor - Software – Urheber und Rechteinhaber. Alle Rechte vorbehalten.";
-
-        private sealed class ThemeDefinition
-        {
-            public String Name;
-            public Color Background;
-            public Color Surface;
-            public Color SurfaceAlt;
-            public Color Accent;
-            public Color Text;
-            public Color Muted;
-        }
 
         private readonly ThemeDefinition[] themes = Enumerable.Range(0, W400ThemeManager.ThemeCount)
             .Select(index => W400ThemeManager.DefinitionAt(index))

@@ -666,10 +666,11 @@ namespace ZenneRia
                 {
                     string[] parts = lines[i].Split('|');
                     Guid parsedId;
-                    // Each record is "32-hex-digit GUID|license id|computer name". The name must
+                    // Each record is "32-hex-digit GUID|license id|computer name"; a browser's id
+                    // carries the "browser-" prefix BrowserLogin gives it. The name must
                     // already be in CleanComputerName form. The dictionary ignores case, so IDs
                     // differing only in case count as duplicates.
-                    if (parts.Length != 3 || !Guid.TryParseExact(parts[0], "N", out parsedId)
+                    if (parts.Length != 3 || !Guid.TryParseExact(parts[0].StartsWith("browser-", StringComparison.Ordinal) ? parts[0].Substring(8) : parts[0], "N", out parsedId)
                         || !IsValidIdentifier(parts[1], 96) || parts[2].Length <= 0 || parts[2].Length > 64
                         || !String.Equals(parts[2], CleanComputerName(parts[2]), StringComparison.Ordinal)
                         || loaded.ContainsKey(parts[0])) return false;

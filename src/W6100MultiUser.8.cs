@@ -49,7 +49,7 @@ internal static partial class W6100MultiUser {
         }
         // checked makes an overflow throw here, before any temporary file exists.
         long next = checked(settingsGeneration + 1);
-        string payload = "MILELOR-NETZWERK-EINSTELLUNGEN-2\n" +
+        string payload = "BW-NETZWERK-EINSTELLUNGEN-2\n" +
             "InstallationId=" + installationId + "\n" +
             "Generation=" + next.ToString(CultureInfo.InvariantCulture) + "\n" +
             "Mode=" + configuredRole + "\n" +

@@ -1013,7 +1013,7 @@ namespace ZenneRia
         /// <summary>
         /// Any exception, including a malformed key or signature, counts as an invalid signature.
         /// </summary>
-        private static bool VerifySignature(byte[] data, byte[] signature)
+        internal static bool VerifySignature(byte[] data, byte[] signature)
         {
             try
             {
@@ -2974,7 +2974,7 @@ namespace ZenneRia
             return (value == DateTime.MinValue ? DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc) : value.ToUniversalTime()).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
         }
 
-        private static bool TryParseCanonicalUtc(string text, out DateTime value)
+        internal static bool TryParseCanonicalUtc(string text, out DateTime value)
         {
             value = DateTime.MinValue;
             DateTime parsed;
