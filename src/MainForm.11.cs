@@ -575,7 +575,7 @@ namespace ZenneRia
                 return;
             }
             // A DeviceDpi of 0 falls back to the standard 96 DPI.
-            int dpi = grid.DeviceDpi > 0 ? grid.DeviceDpi : 96;
+            int dpi = grid.DeviceDpiOrZero() > 0 ? grid.DeviceDpiOrZero() : 96;
             // The reduction is 8 mm converted to pixels at the grid's DPI (25.4 mm per inch). At
             // 96 DPI that is 8 * 96 / 25.4 ≈ 30.2 px, so each of the four narrow columns gets
             // about 30 px less than an even sixth of the width.

@@ -118,7 +118,7 @@ namespace ZenneRia
 
             try
             {
-                int dpi = DeviceDpi <= 0 ? 96 : DeviceDpi;
+                int dpi = this.DeviceDpiOrZero() <= 0 ? 96 : this.DeviceDpiOrZero();
                 // Scales 75.6 px at 96 DPI to the current DPI, with a floor of 40. At 96 DPI this
                 // is 76, at 144 DPI it is 113.
                 int edgeOffset = Math.Max(40, (int)Math.Round(75.6d * dpi / 96d));

@@ -343,16 +343,16 @@ namespace ZenneRia
             {
                 // DeviceDpi is only meaningful once a handle exists. The lookup goes in order
                 // through the control, its form, any open form and then the screen DC.
-                if (control.IsHandleCreated && control.DeviceDpi > 0)
-                    return control.DeviceDpi;
+                if (control.IsHandleCreated && control.DeviceDpiOrZero() > 0)
+                    return control.DeviceDpiOrZero();
                 Form owner = control as Form ?? control.FindForm();
-                if (owner != null && owner.IsHandleCreated && owner.DeviceDpi > 0)
-                    return owner.DeviceDpi;
+                if (owner != null && owner.IsHandleCreated && owner.DeviceDpiOrZero() > 0)
+                    return owner.DeviceDpiOrZero();
             }
             foreach (Form form in Application.OpenForms)
             {
-                if (form != null && !form.IsDisposed && form.IsHandleCreated && form.DeviceDpi > 0)
-                    return form.DeviceDpi;
+                if (form != null && !form.IsDisposed && form.IsHandleCreated && form.DeviceDpiOrZero() > 0)
+                    return form.DeviceDpiOrZero();
             }
             try
             {

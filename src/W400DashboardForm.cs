@@ -1609,7 +1609,7 @@ namespace ZenneRia
                 copyrightText, footerLabel.Font, new Size(measuringWidth, Int32.MaxValue),
                 TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl
                 | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
-            Int32 screenDpi = this.DeviceDpi > 0 ? this.DeviceDpi : 96;
+            Int32 screenDpi = this.DeviceDpiOrZero() > 0 ? this.DeviceDpiOrZero() : 96;
             // The extra margin is 14 px at 96 DPI and scales with the screen: 18 px at 120 DPI and
             // 21 px at 144 DPI.
             Int32 visualMargin = Math.Max(14,
