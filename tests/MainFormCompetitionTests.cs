@@ -53,7 +53,8 @@ namespace ZenneRia.Tests
                 {
                     foreach (Form open in Application.OpenForms.Cast<Form>().Where(x => x != form && x.Visible && x.Modal).ToList())
                     {
-                        if (seen.Count == 0 || seen[seen.Count - 1] != open.Text) seen.Add(open.Text);
+                        string text = open.Text + DialogMessage(open);
+                        if (seen.Count == 0 || seen[seen.Count - 1] != text) seen.Add(text);
                         if (watch.Elapsed > TimeSpan.FromSeconds(20) || answer == null || !answer(open)) open.Close();
                     }
                 };
@@ -62,6 +63,32 @@ namespace ZenneRia.Tests
                 timer.Stop();
             }
             return seen;
+        }
+
+        /// <summary>
+        /// The message of a message box (Mono keeps it in a private field of its form), for the
+        /// assertion output.
+        /// </summary>
+        private static string DialogMessage(Form open)
+        {
+            FieldInfo field = open.GetType().GetField("msgbox_text", Any);
+            return field == null ? "" : ": " + field.GetValue(open);
+        }
+
+        /// <summary>
+        /// Single station, as chosen in the network settings: a fresh installation is configured
+        /// as server, and without the dashboard starting that role MainForm refuses to load data.
+        /// </summary>
+        private static MainForm NewForm()
+        {
+            string subfolder = W1703EditionConfig.DataSubfolder;
+            W6100MultiUser.Initialize(W1703DataSeparation.WCompetitionFile(subfolder), W1703DataSeparation.SharedFile(subfolder));
+            string message;
+            Assert.True(W6100MultiUser.SetServerEnabled(false, out message), message);
+            MainForm form = null;
+            List<string> dialogs = WithDialogs(null, () => form = new MainForm(), null);
+            Assert.True(dialogs.Count == 0, string.Join(Environment.NewLine, dialogs));
+            return form;
         }
 
         private static IEnumerable<Control> All(Control root)
@@ -112,7 +139,7 @@ namespace ZenneRia.Tests
         [Fact]
         public void NewCatalogueCompetitionRanksParticipantsByTotalAndMarksTies()
         {
-            using (var form = new MainForm())
+            using (var form = NewForm())
             {
                 DisciplineProfile profile = StartCatalogueCompetition(form);
                 decimal max = SeriesMaximum(profile);
@@ -150,7 +177,7 @@ namespace ZenneRia.Tests
         [Fact]
         public void SeriesValueAboveDisciplineMaximumIsRefused()
         {
-            using (var form = new MainForm())
+            using (var form = NewForm())
             {
                 DisciplineProfile profile = StartCatalogueCompetition(form);
                 decimal max = SeriesMaximum(profile);
@@ -161,7 +188,7 @@ namespace ZenneRia.Tests
                     EnterParticipant(form, "7", "Paul", "Dreyer", series);
                     Call(form, "AddParticipant");
                 }, null);
-                Assert.Single(dialogs);
+                Assert.Contains("Serie 1 muss zwischen 0 und " + max.ToString("0.##"), Assert.Single(dialogs));
                 Assert.Empty(Get<CompetitionRecord>(form, "current").Participants);
             }
         }
@@ -169,7 +196,7 @@ namespace ZenneRia.Tests
         [Fact]
         public void CorrectionAfterSavingWritesKrhCorrectionEntry()
         {
-            using (var form = new MainForm())
+            using (var form = NewForm())
             {
                 DisciplineProfile profile = StartCatalogueCompetition(form);
                 decimal max = SeriesMaximum(profile);

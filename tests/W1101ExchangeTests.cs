@@ -6,10 +6,46 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text;
+using System.Windows.Forms;
 using Xunit;
 
 namespace ZenneRia.Tests
 {
+    /// <summary>
+    /// Creates the main form the way the program starts it. Any modal window the constructor
+    /// opens (a message box would block the test) is closed by a bounded UI timer and fails the
+    /// test with its title.
+    /// </summary>
+    internal static class SmxTestForms
+    {
+        internal static MainForm NewForm()
+        {
+            MainForm form = null;
+            var seen = new List<string>();
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += delegate
+                {
+                    foreach (Form open in Application.OpenForms.Cast<Form>().Where(x => x.Visible && x.Modal).ToList()) { seen.Add(open.Text + ": " + string.Join(" ", Texts(open))); open.Close(); }
+                };
+                timer.Start();
+                try { form = new MainForm(); }
+                finally { timer.Stop(); }
+            }
+            if (seen.Count > 0) { seen.Add(Convert.ToString(typeof(MainForm).GetField("dataLoadFailure", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(form))); form.Dispose(); Assert.True(false, string.Join(Environment.NewLine, seen)); }
+            return form;
+        }
+
+        private static IEnumerable<string> Texts(Control root)
+        {
+            foreach (Control child in root.Controls)
+            {
+                if (!string.IsNullOrWhiteSpace(child.Text)) yield return child.Text;
+                foreach (string inner in Texts(child)) yield return inner;
+            }
+        }
+    }
+
     /// <summary>
     /// Mobile data (.smx) import and return package, personal development samples, grid PDF
     /// output and the reference catalogues, through the program's own parser, checksums and
@@ -79,7 +115,7 @@ namespace ZenneRia.Tests
         [Fact]
         public void SmxPackageIsPreviewedCapturedAndReturned()
         {
-            using (var form = new MainForm())
+            using (var form = SmxTestForms.NewForm())
             {
                 AppData data = (AppData)typeof(MainForm).GetField("data", Any).GetValue(form);
                 int before = data.MobileSessions.Count;

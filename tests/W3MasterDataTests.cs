@@ -36,6 +36,26 @@ namespace ZenneRia.Tests
             catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
         }
 
+        /// <summary>
+        /// Creates the main form as the program does. A message shown while it starts (for
+        /// example a data folder that cannot be loaded) is closed by a UI timer so it cannot block.
+        /// </summary>
+        private static MainForm NewForm()
+        {
+            MainForm form = null;
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += delegate
+                {
+                    foreach (var open in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(x => x.Modal && x.Visible).ToList()) open.Close();
+                };
+                timer.Start();
+                form = new MainForm();
+                timer.Stop();
+            }
+            return form;
+        }
+
         private static T Get<T>(MainForm form, string field) { return (T)typeof(MainForm).GetField(field, Any).GetValue(form); }
 
         private static void Set(MainForm form, string field, object value) { typeof(MainForm).GetField(field, Any).SetValue(form, value); }
@@ -131,7 +151,8 @@ namespace ZenneRia.Tests
             Assert.Equal("6.20", import.StartRows[0]["Disziplin"]);
             Assert.Equal("", import.StartRows[1]["Mannschaft"]);
 
-            using (var form = new MainForm())
+            InstallCatalog();
+            using (var form = NewForm())
             {
                 AppData data = Get<AppData>(form, "data");
                 // The import steps of ImportExcelRegistration for each member row.
@@ -183,7 +204,7 @@ namespace ZenneRia.Tests
         [Fact]
         public void DemoDataCreatedAndRemovedLeavesDataAsItWas()
         {
-            using (var form = new MainForm())
+            using (var form = NewForm())
             {
                 AppData data = new AppData();
                 data.Clubs.Add("SV Morgenrot");
@@ -214,19 +235,84 @@ namespace ZenneRia.Tests
             }
         }
 
+        /// <summary>
+        /// Runs action while a UI timer hands every modal form to answer; answer returns true
+        /// once it has dealt with the form. Any form still open after 20 s is closed.
+        /// </summary>
+        private static T WithDialog<T>(Func<T> action, Func<System.Windows.Forms.Form, bool> answer)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += delegate
+                {
+                    foreach (var open in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(x => x.Modal && x.Visible).ToList())
+                        if (watch.Elapsed > TimeSpan.FromSeconds(20) || !answer(open)) open.Close();
+                };
+                timer.Start();
+                try { return action(); }
+                finally { timer.Stop(); }
+            }
+        }
+
+        private static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control root)
+        {
+            foreach (System.Windows.Forms.Control child in root.Controls)
+            {
+                yield return child;
+                foreach (System.Windows.Forms.Control inner in All(child)) yield return inner;
+            }
+        }
+
+        [Fact]
+        public void DeletionIsConfirmedOnlyWithTheConfirmationWord()
+        {
+            using (var form = NewForm())
+            {
+                Func<bool> confirm = () => W343DeletionSafety.Confirm(form, "Wettkampf endgültig löschen", "Vereinsmeisterschaft", "Abhängige Teilnehmer und Ergebnisse: 3");
+                Func<System.Windows.Forms.Form, string, bool> press = (dialog, typed) =>
+                {
+                    if (dialog.Text != "Wettkampf endgültig löschen") return false;
+                    var controls = All(dialog).ToList();
+                    var delete = controls.OfType<System.Windows.Forms.Button>().Single(x => x.Text == W500Localization.ProgramText("Endgültig löschen"));
+                    // Without the word the button stays disabled and a click changes nothing.
+                    Assert.False(delete.Enabled);
+                    delete.PerformClick();
+                    Assert.True(dialog.Visible);
+                    controls.OfType<System.Windows.Forms.TextBox>().Single(x => !x.ReadOnly).Text = typed;
+                    if (delete.Enabled) delete.PerformClick(); else dialog.Close();
+                    return true;
+                };
+                Assert.False(WithDialog(confirm, dialog => press(dialog, "löschen?")));
+                Assert.True(WithDialog(confirm, dialog => press(dialog, " löschen ")));
+                // Closing the dialog, as Escape or the window button does, never confirms.
+                Assert.False(WithDialog(confirm, dialog => false));
+            }
+        }
+
         private static string RepositoryCatalog([CallerFilePath] string testFile = "")
         {
             return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(testFile)), "KATALOGE", CatalogName);
         }
 
-        [Fact]
-        public void CatalogueLoadsItsDisciplinesAndRefusesRecordsMismatch()
+        /// <summary>
+        /// Puts the repository's catalogue into KATALOGE beside the program, where MainForm reads
+        /// it, and returns that folder.
+        /// </summary>
+        private static string InstallCatalog()
         {
             string catalogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KATALOGE");
             Directory.CreateDirectory(catalogFolder);
             File.Copy(RepositoryCatalog(), Path.Combine(catalogFolder, CatalogName), true);
+            return catalogFolder;
+        }
+
+        [Fact]
+        public void CatalogueLoadsItsDisciplinesAndRefusesRecordsMismatch()
+        {
+            string catalogFolder = InstallCatalog();
             string bad = Path.Combine(catalogFolder, "Zusatz-Test-" + Guid.NewGuid().ToString("N") + ".xml");
-            using (var form = new MainForm())
+            using (var form = NewForm())
             {
                 var disciplines = Get<Dictionary<string, DisciplineProfile>>(form, "disciplines");
                 Set(form, "catalogLoadFailure", "");

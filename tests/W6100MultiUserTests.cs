@@ -7,7 +7,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -15,19 +14,20 @@ using Xunit;
 namespace ZenneRia.Tests
 {
     /// <summary>
-    /// One BW1 server on loopback for the whole class (W6100MultiUser initializes once per
-    /// process), with one competition of two series and one participant.
+    /// BW1 switched to server on loopback for the whole class, with one competition of two series
+    /// and one participant. W6100MultiUser initializes once per process, so it gets the program's
+    /// own data files as the dashboard and the MainForm tests give it; the competition is removed
+    /// and the station set back to single station afterwards.
     /// </summary>
     public sealed class W6100ServerFixture : IDisposable
     {
-        internal readonly string Folder = Path.Combine(Path.GetTempPath(), "bw-w6100-" + Guid.NewGuid().ToString("N"));
         internal readonly string CompetitionId;
         internal readonly string ParticipantId;
 
         public W6100ServerFixture()
         {
-            Directory.CreateDirectory(Folder);
-            W6100MultiUser.Initialize(Path.Combine(Folder, "wettkampf.xml"), Path.Combine(Folder, "stamm.xml"));
+            string subfolder = W1703EditionConfig.DataSubfolder;
+            W6100MultiUser.Initialize(W1703DataSeparation.WCompetitionFile(subfolder), W1703DataSeparation.SharedFile(subfolder));
             string message;
             Assert.True(W6100MultiUser.SetServerEnabled(true, out message), message);
             Assert.True(W6100MultiUser.BrowserRunning, W6100MultiUser.BrowserStatus);
@@ -44,11 +44,16 @@ namespace ZenneRia.Tests
 
         public void Dispose()
         {
-            try { W6100MultiUser.ShutdownCleanly(); } catch { }
-            try { Directory.Delete(Folder, true); } catch { }
+            long generation;
+            AppData data = W6100MultiUser.LoadAuthoritativeData(out generation);
+            data.Competitions.RemoveAll(x => x.Id == CompetitionId);
+            W6100MultiUser.SaveAuthoritativeData(data, generation);
+            string message;
+            W6100MultiUser.SetServerEnabled(false, out message);
         }
     }
 
+    [Collection("MainForm")]
     public class W6100MultiUserTests : IClassFixture<W6100ServerFixture>
     {
         private readonly W6100ServerFixture server;
@@ -71,11 +76,11 @@ namespace ZenneRia.Tests
             using (var tcp = new TcpClient())
             {
                 Assert.True(tcp.ConnectAsync("127.0.0.1", W6100MultiUser.BrowserPort).Wait(5000), "Keine Verbindung zum Browserzugang.");
+                tcp.ReceiveTimeout = 15000;
+                tcp.SendTimeout = 15000;
                 using (var ssl = new SslStream(tcp.GetStream(), false, (sender, certificate, chain, errors) =>
                     certificate != null && BitConverter.ToString(SHA256.Create().ComputeHash(certificate.GetRawCertData())).Replace("-", ":") == W6100MultiUser.BrowserCertificateFingerprint))
                 {
-                    ssl.ReadTimeout = 15000;
-                    ssl.WriteTimeout = 15000;
                     ssl.AuthenticateAsClient("127.0.0.1", null, SslProtocols.Tls12, false);
                     byte[] content = Encoding.UTF8.GetBytes(body == null ? "" : new JavaScriptSerializer().Serialize(body));
                     var head = new StringBuilder(method + " " + path + " HTTP/1.1\r\nHost: 127.0.0.1:52201\r\n");

@@ -124,7 +124,7 @@ namespace ZenneRia.Tests
         [Fact]
         public void SaveRecordsBackupThatMaintenanceSummaryShows()
         {
-            using (var form = new MainForm())
+            using (var form = SmxTestForms.NewForm())
             {
                 string dataDirectory = (string)typeof(MainForm).GetField("dataDirectory", Any).GetValue(form);
                 // Automatic snapshots are taken at most every 30 minutes; earlier ones are cleared.
