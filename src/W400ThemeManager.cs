@@ -291,7 +291,11 @@ namespace ZenneRia
             Control ownerControl = owner as Control;
             if (ownerControl != null && (ownerControl.IsDisposed || ownerControl.Disposing || !ownerControl.IsHandleCreated)) owner = null;
             FitIntoWorkingArea(form, ownerControl != null && owner != null ? Screen.FromControl(ownerControl) : null);
-            return owner == null ? form.ShowDialog() : form.ShowDialog(owner);
+            DialogResult result = owner == null ? form.ShowDialog() : form.ShowDialog(owner);
+            // A modal form that ends by hiding itself (MainForm's reusable workspace) leaves its
+            // owner disabled under Mono; switching the owner off and on enables its window again.
+            if (ownerControl != null && owner != null && !ownerControl.IsDisposed) { ownerControl.Enabled = false; ownerControl.Enabled = true; }
+            return result;
         }
 
         /// <summary>
