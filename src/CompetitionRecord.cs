@@ -60,6 +60,14 @@ namespace ZenneRia
             GuestClubs = new List<string>();
             Participants = new List<ParticipantResult>();
         }
+
+        /// <summary>
+        /// The text of the selection lists (BW-01.20, BW-01.21, 8.1, 9.4): date and name.
+        /// </summary>
+        public override string ToString()
+        {
+            return Date.ToString("dd.MM.yyyy") + " - " + Name;
+        }
     }
 
     /// <summary>

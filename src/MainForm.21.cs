@@ -207,7 +207,8 @@ namespace ZenneRia
 
         /// <summary>
         /// On a result workstation (client mode), competition, profile and participant fields are
-        /// locked. Read-only mode locks them too, so a field is editable only when neither applies.
+        /// locked, and so are the header menus of server tasks. Read-only mode locks the fields
+        /// too, so a field is editable only when neither applies.
         /// </summary>
         private void ApplyNetworkRoleToUi()
         {
@@ -228,6 +229,7 @@ namespace ZenneRia
             if (btnAddParticipant != null) btnAddParticipant.Enabled = !clientMode && !readOnlyMode;
             if (btnDeleteParticipant != null) btnDeleteParticipant.Enabled = !clientMode && !readOnlyMode;
             if (btnParticipantDetails != null) btnParticipantDetails.Enabled = !clientMode && !readOnlyMode;
+            foreach (Button button in serverHeaderButtons) if (button != null && clientMode) button.Enabled = false;
             if (clientMode && lblStatus != null) W500Localization.SetToolTip(fieldToolTip, lblStatus, "Ergebnis-Arbeitsplatz: Nur Serien, Korrektur, Stechwert, Priorität und Ergebnisnotiz sind änderbar.");
         }
 

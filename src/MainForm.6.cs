@@ -546,6 +546,25 @@ namespace ZenneRia
         }
 
         /// <summary>
+        /// Run by the dashboard each time it has shown this host as the main workspace: lays out
+        /// BW-01 … BW-05 once, lists the saved competitions, and goes to the section that a route
+        /// asked for (3.1 … 3.3).
+        /// </summary>
+        internal void PrepareDashboardWorkspace()
+        {
+            PrepareForFirstDisplay();
+            RefreshHistory();
+            Tuple<Control, string> section = dashboardRequestedSection;
+            dashboardRequestedSection = null;
+            if (section != null) W1805GoTo(section.Item1, section.Item2);
+        }
+
+        internal bool DashboardWorkspaceRequested
+        {
+            get { return dashboardRequestedSection != null; }
+        }
+
+        /// <summary>
         /// Schließt noch nicht explizit gespeicherte Bearbeitungen dieses
         /// Wettkampfs in seinen bestehenden Historieneintrag. Ein im
         /// Schützenformular offen eingegebener Datensatz wird dabei als

@@ -121,6 +121,12 @@ namespace ZenneRia
                     }
                 }
 
+                // Mono's AutoScroll leaves docked panels out of the scroll area: the fixed rows
+                // give its height, so BW-03 … BW-05 can be scrolled to (W1805GoTo).
+                float fixedRows = 0;
+                foreach (RowStyle style in mainLayout.RowStyles) if (style.SizeType == SizeType.Absolute) fixedRows += style.Height;
+                mainLayout.AutoScrollMinSize = new Size(0, (int)fixedRows + mainLayout.Padding.Vertical);
+
                 // This is recorded only after the rebuild succeeds. If an exception is thrown, the
                 // next call still sees a change and rebuilds again.
                 lastResponsivePortraitOrNarrow = portraitOrNarrow;
@@ -413,6 +419,8 @@ namespace ZenneRia
                 menuButtons.Add(btnCertificateCreator);
             }
             menuButtons.Add(MakeHeaderMenuButton("11.0 Hilfe und Dokumentation", helpMenu));
+            // 2.0, 4.0, 5.0, 6.0, 8.0, 9.0 and 10.0 stay server tasks (ApplyNetworkRoleToUi).
+            serverHeaderButtons = new List<Button> { menuButtons[2], menuButtons[4], menuButtons[5], menuButtons[6], menuButtons[8], menuButtons[9], btnCertificateCreator };
             for (int menuIndex = 0; menuIndex < menuButtons.Count; menuIndex++)
             {
                 Button menuButton = menuButtons[menuIndex];

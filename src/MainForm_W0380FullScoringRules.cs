@@ -124,6 +124,8 @@ namespace ZenneRia
         private readonly bool dashboardRouteHostMode;
         private bool dashboardReusableInstance;
         private bool dashboardBackNavigationRequested;
+        private Tuple<Control, string> dashboardRequestedSection;
+        private List<Button> serverHeaderButtons = new List<Button>();
         private bool w1703FullVersion;
         private bool w1805SelectionGuard;
 

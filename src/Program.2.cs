@@ -467,6 +467,14 @@ namespace ZenneRia
             // Does nothing when the target section or the main layout has not been built. The
             // section is scrolled into view before it takes focus.
             if (control == null || mainLayout == null) return;
+            // The dashboard's invisible route host shows no section: its dialogs close, and the
+            // dashboard then shows the main workspace at this section (PrepareDashboardWorkspace).
+            if (dashboardRouteHostMode && !Modal)
+            {
+                dashboardRequestedSection = Tuple.Create(control, status);
+                foreach (Form open in Application.OpenForms.Cast<Form>().Where(x => x != this && x.Modal).ToList()) open.Close();
+                return;
+            }
             mainLayout.ScrollControlIntoView(control);
             control.Focus();
             UpdateStatus(status);

@@ -1968,6 +1968,8 @@ namespace ZenneRia
             MainForm host = GetReusableRouteHost();
             ConfigureReusableRouteHost(host, true);
             host.DialogResult = DialogResult.None;
+            // Runs once the modal workspace is shown and its window exists.
+            BeginInvoke((MethodInvoker)host.PrepareDashboardWorkspace);
             W400ThemeManager.ShowDialogPrepared(host, this);
             // The host is hidden, not disposed, so the next tile reuses the same instance.
             if (!host.IsDisposed && host.Visible)
@@ -2088,6 +2090,11 @@ namespace ZenneRia
                 {
                     host.Hide();
                 }
+            }
+            // A route that asked for a section of the workspace (3.1 … 3.3) shows it there.
+            if (!host.IsDisposed && host.DashboardWorkspaceRequested)
+            {
+                OpenWTarget("main");
             }
         }
 
