@@ -79,7 +79,7 @@ namespace ZenneRia.Tests
         /// Single station, as chosen in the network settings: a fresh installation is configured
         /// as server, and without the dashboard starting that role MainForm refuses to load data.
         /// </summary>
-        private static MainForm NewForm()
+        internal static MainForm NewForm()
         {
             string subfolder = W1703EditionConfig.DataSubfolder;
             W6100MultiUser.Initialize(W1703DataSeparation.WCompetitionFile(subfolder), W1703DataSeparation.SharedFile(subfolder));
@@ -91,7 +91,7 @@ namespace ZenneRia.Tests
             return form;
         }
 
-        private static IEnumerable<Control> All(Control root)
+        internal static IEnumerable<Control> All(Control root)
         {
             foreach (Control child in root.Controls)
             {

@@ -1,15 +1,19 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
+using System.Windows.Forms;
 using System.Xml.Serialization;
 using Xunit;
 
 namespace ZenneRia.Tests
 {
+    [Collection("MainForm")]
     public class W1800ExchangeTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "w1800-" + Guid.NewGuid().ToString("N"));
@@ -20,13 +24,13 @@ namespace ZenneRia.Tests
         }
 
         /// <summary>
-        /// A MainForm without its constructor (no licence, no UI), carrying only the data set
-        /// and data folder the exchange code works on.
+        /// A MainForm without its constructor (no licence, no UI), or the started one given,
+        /// carrying the data set and data folder the exchange code works on.
         /// </summary>
-        internal static MainForm FormFor(string dataDirectory, AppData data)
+        internal static MainForm FormFor(string dataDirectory, AppData data, MainForm started = null)
         {
-            MainForm form = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
-            GC.SuppressFinalize(form);
+            MainForm form = started ?? (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
+            if (started == null) GC.SuppressFinalize(form);
             typeof(MainForm).GetField("dataDirectory", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, dataDirectory);
             typeof(MainForm).GetField("data", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, data);
             return form;
@@ -36,6 +40,35 @@ namespace ZenneRia.Tests
         {
             try { return typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args); }
             catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+
+        /// <summary>
+        /// Runs action while a bounded UI timer answers each new modal window once, as a user
+        /// would: a file dialog with path, the list of members by ticking the first and creating
+        /// the file, any other by Yes or its default button, or else it is closed. Clicks run after
+        /// the tick, so the dialogs they open are answered too. Gives up after 20 s.
+        /// </summary>
+        private static void AnswerDialogs(Action action, string path)
+        {
+            var answered = new HashSet<Form>();
+            Stopwatch watch = Stopwatch.StartNew();
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += delegate
+                {
+                    Form open = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && x.Modal);
+                    if (open == null || (!answered.Add(open) && watch.Elapsed < TimeSpan.FromSeconds(20))) return;
+                    List<Control> controls = MainFormCompetitionTests.All(open).ToList();
+                    ComboBox fileName = controls.OfType<ComboBox>().FirstOrDefault(x => x.DropDownStyle == ComboBoxStyle.DropDown);
+                    DataGridView members = controls.OfType<DataGridView>().FirstOrDefault();
+                    if (fileName != null) fileName.Text = path;
+                    if (members != null) members.Rows[0].Cells["Selected"].Value = true;
+                    Button button = watch.Elapsed > TimeSpan.FromSeconds(20) ? null : members != null ? controls.OfType<Button>().Single(x => x.Text == "Meldedatei erstellen") : controls.OfType<Button>().FirstOrDefault(x => x.Text == "Yes") ?? open.AcceptButton as Button;
+                    if (button == null) open.Close(); else open.BeginInvoke(new Action(button.PerformClick));
+                };
+                timer.Start();
+                try { action(); } finally { timer.Stop(); }
+            }
         }
 
         private W1800StarterPackage Invitation(CompetitionRecord competition, string hostDir)
@@ -50,12 +83,12 @@ namespace ZenneRia.Tests
         [Fact]
         public void InvitationFromOneDataSetComesBackAsSubmissionAndItsStartersLandInTheCompetition()
         {
-            string hostDir = Path.Combine(root, "host"), guestDir = Path.Combine(root, "guest");
+            string hostDir = Path.Combine(root, "host"), guestDir = Path.Combine(root, "guest"), submissionFile = Path.Combine(root, "Startermeldung.wsx");
             // The host creates the invitation with the 8.1 wizard ("Einladungspaket erstellen"),
             // PDF only, with a BW-to-BW package per club.
             AppData hostData = W2007InvitationTests.Data("BSC Gast", "gast@example.org");
             CompetitionRecord competition = hostData.Competitions.Single();
-            MainForm host = FormFor(hostDir, hostData);
+            using MainForm host = FormFor(hostDir, hostData, MainFormCompetitionTests.NewForm());
             InvitationCampaignRecord campaign = W2007InvitationTests.Wizard(host, hostData, hostDir, true, true);
             host.RunW2007Campaign(campaign);
             string invitationFile = campaign.Recipients.Single().WsxPath;
@@ -71,17 +104,20 @@ namespace ZenneRia.Tests
             Assert.Equal(competition.Date, invitation.CompetitionDate);
             Assert.Equal(competition.Date.AddDays(-14), invitation.Deadline);
 
-            // ...and reports one member as CreateW1800SubmissionPackage builds the package.
-            MemberRecord member = new MemberRecord { FirstName = "Erika", LastName = "Müller", Club = "BSC Gast" };
-            W1800StarterPackage submission = new W1800StarterPackage { PackageType = "Submission", ParentPackageId = invitation.PackageId, CompetitionId = invitation.CompetitionId, CompetitionName = invitation.CompetitionName, CompetitionFrom = invitation.CompetitionFrom, CompetitionTo = invitation.CompetitionTo, Location = invitation.Location, Organizer = invitation.Organizer, SenderName = invitation.Organizer, ClubId = invitation.ClubId, ClubName = invitation.ClubName, GuestClubId = "LOCAL-TEST", GuestClubName = "BSC Gast", Federation = invitation.Federation, Discipline = invitation.Discipline, ClassName = invitation.ClassName };
-            submission.Entries.Add(new W1800StarterEntry { MemberId = member.Id, FirstName = member.FirstName, LastName = member.LastName, Member = member.FullName, ClubName = member.Club, Discipline = invitation.AllowedDisciplines[0], ClassName = invitation.AllowedClasses[0], StartLabel = invitation.AllowedStarts[0], Status = "neu" });
-            string submissionFile = Path.Combine(root, "Startermeldung.wsx");
-            W1800Storage.SaveStarterPackage(submissionFile, submission);
+            // ...and reports one member with 8.7 "Schützen melden".
+            AppData guestData = new AppData();
+            guestData.Members.Add(new MemberRecord { FirstName = "Erika", LastName = "Müller", Club = "BSC Gast" });
+            using (MainForm guest = FormFor(guestDir, guestData, MainFormCompetitionTests.NewForm()))
+                AnswerDialogs(() => Call(guest, "CreateW1800SubmissionPackage"), submissionFile);
+            Assert.Equal(DateTime.MinValue, W1800Storage.LoadStarterPackage(submissionFile).Deadline);
 
-            // The host takes the starters over as ImportW1800SubmissionPackages does.
-            W1800StarterPackage received = W1800Storage.LoadStarterPackage(submissionFile);
-            Assert.Equal(DateTime.MinValue, received.Deadline);
-            foreach (W1800StarterEntry entry in received.Entries) Call(host, "ApplyW1800StarterEntry", received, competition, entry);
+            // The host reads it in with 8.7.1 "Starterliste einlesen": the campaign's club has
+            // answered, and the audit names it.
+            AnswerDialogs(() => Call(host, "ImportW1800SubmissionPackages"), submissionFile);
+            Assert.Equal("Starterliste eingegangen", campaign.Recipients.Single().ResponseStatus);
+            W1800ExchangeAuditRecord audit = W1800Storage.LoadExchangeStore(hostDir).Audit.Last();
+            Assert.Equal("Startermeldung übernommen", audit.Action);
+            Assert.Equal("BSC Gast", audit.ClubName);
             StartRegistration registration = hostData.StartRegistrations.Single();
             Assert.Equal(competition.Id, registration.CompetitionId);
             Assert.Equal("Start 1", registration.Sight);
