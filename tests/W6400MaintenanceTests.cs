@@ -160,6 +160,14 @@ namespace ZenneRia.Tests
             Assert.Contains("BESCHÄDIGT", W6400ReportBuilder.BuildMaintenanceSummary(folder, "", "", new AppData()));
         }
 
+        [Fact]
+        public void StatusReportAndDiagnosisShowTheVersionAsTheInfoBoxDoes()
+        {
+            const string version = "MILELOR-2.0.0.0 · Interne Build-ID: 7.10.2000.0";
+            Assert.Contains(new KeyValuePair<string, string>("Programmversion", version), W6400ReportBuilder.BuildInstalledStatus(folder, new AppData()).Rows);
+            Assert.Contains("Programm: " + version + " · ", W6400ReportBuilder.BuildDiagnostic(folder, "", "", new AppData()));
+        }
+
         /// <summary>
         /// A .wdu package: manifest plus one German short manual written by the program's own PDF
         /// writer. tamper changes the listed checksum.
