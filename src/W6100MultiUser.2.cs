@@ -411,7 +411,11 @@ namespace ZenneRia
             if (ClientModeSelected && !IsClient) { message = StatusMessage + ". Der Datensatz bleibt unverändert; BW verwendet keine lokale Ausweich-Datenbank."; return false; }
             if (IsClient)
             {
-                var response = ClientRequest("LOCK", key, "");
+                // A refusal from the server arrives as InvalidOperationException with its text,
+                // which becomes the reason.
+                W6100WireMessage response;
+                try { response = ClientRequest("LOCK", key, ""); }
+                catch (InvalidOperationException ex) { message = ex.Message; return false; }
                 // The record revision is stored per key; result saves later rely on
                 // clientHeldLockRevisions.
                 if (response.Success) lock (gate) clientHeldLockRevisions[key] = response.RecordRevision;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Text;
@@ -50,6 +51,33 @@ namespace ZenneRia.Tests
             W6100MultiUser.SaveAuthoritativeData(data, generation);
             string message;
             W6100MultiUser.SetServerEnabled(false, out message);
+        }
+    }
+
+    /// <summary>
+    /// A BW2 workstation in its own application domain and program folder with the BW2 role
+    /// marker, so that its network state and data are its own, as on a second computer.
+    /// </summary>
+    public sealed class W6100Workstation : MarshalByRefObject
+    {
+        /// <summary>
+        /// Joins the server with its pairing code, asks for the participant lock as the result
+        /// screen does and signs off again; gives "True: reason" or "False: reason".
+        /// </summary>
+        public string Lock(string pairingCode, string competitionId, string participantId)
+        {
+            string subfolder = W1703EditionConfig.DataSubfolder, message;
+            W6100MultiUser.Initialize(W1703DataSeparation.WCompetitionFile(subfolder), W1703DataSeparation.SharedFile(subfolder));
+            if (!W6100MultiUser.SetClientPairingCode(pairingCode, out message)) return "Code: " + message;
+            // The test network's loopback has no broadcast, so the server is given as the last
+            // known one, which the program dials when its search finds none.
+            const BindingFlags Any = BindingFlags.Static | BindingFlags.NonPublic;
+            Type network = typeof(W6100MultiUser);
+            network.GetField("lastServerAddress", Any).SetValue(null, "127.0.0.1");
+            network.GetField("lastServerId", Any).SetValue(null, network.GetMethod("ComputeServerId", Any).Invoke(null, new[] { network.GetField("clientProtocolKey", Any).GetValue(null) }));
+            if (!W6100MultiUser.SetClientEnabled(true, out message)) return "Anmeldung: " + message;
+            try { return W6100MultiUser.TryAcquireParticipantLock(competitionId, participantId, out message) + ": " + message; }
+            finally { W6100MultiUser.SetClientEnabled(false, out message); }
         }
     }
 
@@ -196,6 +224,37 @@ namespace ZenneRia.Tests
                 Assert.NotEqual(new[] { 1m, 2m }, ServerParticipant().SeriesValues);
             }
             finally { Logout(login); }
+        }
+
+        /// <summary>
+        /// A browser holds the participant; a BW2 workstation that joins the server and selects
+        /// the same participant gets the server's refusal as reason, not an exception.
+        /// </summary>
+        [Fact]
+        public void WorkstationGetsTheServersRefusalWhileABrowserHoldsTheParticipant()
+        {
+            Reply login = Login(W6100MultiUser.ServerPairingCodeDisplay, NewBrowserId());
+            AssertOk(login);
+            string folder = Path.Combine(Path.GetTempPath(), "bw2-" + NewBrowserId());
+            AppDomain station = null;
+            try
+            {
+                AssertOk(Lock(login));
+                Directory.CreateDirectory(Path.Combine(folder, "ROLLE"));
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BW.exe"), Path.Combine(folder, "BW.exe"));
+                File.WriteAllText(Path.Combine(folder, "ROLLE", "BW-ROLLE.ini"), "FORMAT=FENRIDOR-BW-ROLLE-1\nROLLE=BW2\n");
+                station = AppDomain.CreateDomain("BW2", null, new AppDomainSetup { ApplicationBase = folder });
+                var workstation = (W6100Workstation)station.CreateInstanceFromAndUnwrap(typeof(W6100Workstation).Assembly.Location, typeof(W6100Workstation).FullName);
+                string result = workstation.Lock(W6100MultiUser.ServerPairingCodeDisplay, server.CompetitionId, server.ParticipantId);
+                Assert.StartsWith("False: ", result);
+                Assert.Contains("wird gerade am Arbeitsplatz", result);
+            }
+            finally
+            {
+                if (station != null) AppDomain.Unload(station);
+                Logout(login);
+                try { Directory.Delete(folder, true); } catch { }
+            }
         }
     }
 }
