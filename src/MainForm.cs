@@ -152,11 +152,11 @@ namespace ZenneRia
             // NumberStyles.None rejects signs and spaces. Any bad prefix, or a length past the
             // end, returns the raw string. A null value skips the loop.
             while(pos<(value??"").Length){int colon=value.IndexOf(':',pos);int len;if(colon<0||!int.TryParse(value.Substring(pos,colon-pos),NumberStyles.None,CultureInfo.InvariantCulture,out len)||len<0||len>value.Length-colon-1)return value;fields.Add(value.Substring(colon+1,len));pos=colon+1+len;}
-            // Exactly 12 fields are expected; otherwise the raw value is shown, or "" for null.
-            if(fields.Count!=12)return value??"";
+            // Exactly 16 fields are expected; otherwise the raw value is shown, or "" for null.
+            if(fields.Count!=16)return value??"";
             // If field 2 is "1", field 3 is shown as the corrected total; otherwise field 1 is the
-            // total. If field 8 is "1", field 9 holds the original tokens.
-            return KrhT("total")+": "+(fields[2]=="1"?fields[3]+" ("+KrhT("kind_Correction")+")":fields[1])+Environment.NewLine+KrhT("seriesValues")+": "+fields[7]+Environment.NewLine+KrhT("originalTokens")+": "+(fields[8]=="1"?fields[9]:KrhT("detailsNotEntered"));
+            // total. Field 11 is the series; if field 12 is "1", field 13 holds the original tokens.
+            return KrhT("total")+": "+(fields[2]=="1"?fields[3]+" ("+KrhT("kind_Correction")+")":fields[1])+Environment.NewLine+KrhT("seriesValues")+": "+fields[11]+Environment.NewLine+KrhT("originalTokens")+": "+(fields[12]=="1"?fields[13]:KrhT("detailsNotEntered"));
         }
         /// <summary>
         /// A participant no longer in current is shown by its stored label and id.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -230,7 +231,12 @@ namespace ZenneRia.Tests
                 Assert.Equal(lena.Id, entry.ParticipantId);
                 Assert.Equal("Anna Richter", entry.Actor);
                 Assert.True(entry.Confirmed);
-                Assert.Equal(profile.SeriesCount * max - profile.SeriesCount + 1, corrected.Participants.Single().Total);
+                ParticipantResult after = corrected.Participants.Single();
+                Assert.Equal(profile.SeriesCount * max - profile.SeriesCount + 1, after.Total);
+                // The casebook's detail view shows the new value decoded: total and series.
+                string shown = (string)Call(form, "KrhEntryText", entry);
+                Assert.Contains(BW0300KrhText.T("total") + ": " + after.CalculatedTotal.ToString(CultureInfo.InvariantCulture), shown);
+                Assert.Contains(BW0300KrhText.T("seriesValues") + ": " + string.Join(",", after.SeriesValues.Select(x => x.ToString(CultureInfo.InvariantCulture))), shown);
                 BW0300KrhCore.ValidateCasebook(corrected);
             }
         }
