@@ -631,6 +631,7 @@ namespace ZenneRia
                 else if (target.Equals("catalog-custom", System.StringComparison.OrdinalIgnoreCase)) ShowCustomDisciplines();
                 else if (target.Equals("catalog-exchange", System.StringComparison.OrdinalIgnoreCase)) ShowW6400DisciplineExchange();
                 else if (target.Equals("catalog-import", System.StringComparison.OrdinalIgnoreCase)) ImportW1800CatalogContribution();
+                else if (target.Equals("catalog-reference", System.StringComparison.OrdinalIgnoreCase)) ShowBW0300ReferenceCatalogs();
                 else if (target.Equals("communications", System.StringComparison.OrdinalIgnoreCase)) ShowW2007InvitationCenter();
                 else if (target.Equals("certificates", System.StringComparison.OrdinalIgnoreCase)) ShowCertificateCreator();
                 else if (target.Equals("administration", System.StringComparison.OrdinalIgnoreCase)) ShowW1805AdministrationHub();

@@ -2126,7 +2126,7 @@ namespace ZenneRia
                 form.AutoScaleMode = AutoScaleMode.Dpi;
                 TableLayoutPanel layout = new TableLayoutPanel
                 {
-                    Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 5,
+                    Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 6,
                     Padding = new Padding(20), AutoScroll = false
                 };
                 layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
@@ -2134,6 +2134,7 @@ namespace ZenneRia
                 layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 72F));
                 layout.RowStyles.Add(new RowStyle(SizeType.Percent, 50F));
                 layout.RowStyles.Add(new RowStyle(SizeType.Percent, 50F));
+                layout.RowStyles.Add(new RowStyle(SizeType.Percent, 40F));
                 layout.RowStyles.Add(new RowStyle(SizeType.Percent, 40F));
                 layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 58F));
                 Label title = new Label { Dock = DockStyle.Fill, Text = "4.0 Katalogzentrum", Font = new Font("Segoe UI", 18F, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8) };
@@ -2144,17 +2145,20 @@ namespace ZenneRia
                 Button import = MakeCatalogButton("4.4 Katalogergänzung importieren und prüfen");
                 Button audit = MakeCatalogButton("4.5 Katalogdaten prüfen");
                 Button exchange = MakeCatalogButton("4.6 Freie Disziplinen austauschen");
+                Button reference = MakeCatalogButton("4.7 " + BW0300ReferenceText.T("title"));
                 organization.Click += delegate { OpenSharedMasterData(); };
                 catalogBrowser.Click += delegate { ShowStandaloneCatalogBrowser(); };
                 custom.Click += delegate { OpenInvisibleMainRoute("catalog-custom"); };
                 import.Click += delegate { OpenInvisibleMainRoute("catalog-import"); };
                 audit.Click += delegate { ShowStandaloneCatalogAudit(); };
                 exchange.Click += delegate { OpenInvisibleMainRoute("catalog-exchange"); };
+                reference.Click += delegate { OpenInvisibleMainRoute("catalog-reference"); };
                 layout.Controls.Add(organization, 0, 1); layout.Controls.Add(catalogBrowser, 1, 1);
                 layout.Controls.Add(custom, 0, 2); layout.Controls.Add(import, 1, 2);
                 layout.Controls.Add(audit, 0, 3); layout.Controls.Add(exchange, 1, 3);
+                layout.Controls.Add(reference, 0, 4);
                 Button back = MakeCatalogButton("← Zurück"); back.Click += delegate { form.Close(); };
-                layout.Controls.Add(back, 0, 4); layout.SetColumnSpan(back, 2);
+                layout.Controls.Add(back, 0, 5); layout.SetColumnSpan(back, 2);
                 form.Controls.Add(layout);
                 W400ThemeManager.ShowDialogPrepared(form, this);
             }
