@@ -22,13 +22,15 @@ namespace ZenneRia
 
     /// <summary>
     /// Installs and finds the help documents (short, standard and complete manual, flyer) per
-    /// language. A .wdu package is a ZIP file with the manifest W6328-DOKUMENTE.json and the PDF
-    /// files it lists, each with page count and SHA-256. The installed set lives in DOKUMENTE
-    /// beside the program, one folder per language, together with the accepted manifest.
+    /// language. A .wdu package is a ZIP file with the manifest W6328-DOKUMENTE.json, its RSA
+    /// signature W6328-DOKUMENTE.sig and the PDF files it lists, each with page count and SHA-256.
+    /// The installed set lives in DOKUMENTE beside the program, one folder per language, together
+    /// with the accepted manifest.
     /// </summary>
     internal static class W6328DocumentUpdater
     {
         internal const string ManifestName = "W6328-DOKUMENTE.json";
+        internal const string SignatureName = "W6328-DOKUMENTE.sig";
         internal const string ManifestFormat = "MILELOR-DOKUMENTPAKET-1";
         private const long MaximumPackageSize = 512L * 1024L * 1024L;
         private const long MaximumDocumentSize = 100L * 1024L * 1024L;
@@ -113,9 +115,10 @@ namespace ZenneRia
         }
 
         /// <summary>
-        /// Checks and installs a .wdu package. Nothing installed changes unless every document is
-        /// present, matches its SHA-256, is a PDF and the revision is not older than the installed
-        /// one. The new set replaces the old one as a whole.
+        /// Checks and installs a .wdu package. Nothing installed changes unless the manifest is
+        /// signed with the program's key, every document is present, matches its SHA-256, is a PDF
+        /// and the revision is not older than the installed one. The new set replaces the old one
+        /// as a whole.
         /// </summary>
         internal static W6328DocumentImportResult Import(string packagePath)
         {
@@ -140,11 +143,12 @@ namespace ZenneRia
                             if (manifests.Length != 1 || manifests[0].Length < 2 || manifests[0].Length > 1048576) throw new InvalidDataException(W500Localization.ProgramText("Das Dokumentpaket enthält kein gültiges Manifest."));
                             string manifestText;
                             using (StreamReader reader = new StreamReader(manifests[0].Open(), new UTF8Encoding(false, true), false)) manifestText = reader.ReadToEnd();
+                            if (!SignedByVendor(archive, manifestText)) throw new InvalidDataException(W500Localization.ProgramText("Das Dokumentpaket trägt keine gültige Signatur des Herstellers."));
                             manifest = ReadManifest(manifestText);
                             Manifest installed = Installed();
                             if (installed != null && manifest.Revision < installed.Revision)
                                 throw new InvalidDataException(W500Localization.ProgramText("Das Dokumentpaket ist älter als der installierte Stand.") + " (" + manifest.Revision.ToString(CultureInfo.InvariantCulture) + " < " + installed.Revision.ToString(CultureInfo.InvariantCulture) + ")");
-                            HashSet<string> listed = new HashSet<string>(manifest.Documents.Select(x => x.Language + "/" + x.File), StringComparer.OrdinalIgnoreCase) { ManifestName };
+                            HashSet<string> listed = new HashSet<string>(manifest.Documents.Select(x => x.Language + "/" + x.File), StringComparer.OrdinalIgnoreCase) { ManifestName, SignatureName };
                             if (archive.Entries.Any(x => !x.FullName.EndsWith("/", StringComparison.Ordinal) && !listed.Contains(x.FullName.Replace('\\', '/'))))
                                 throw new InvalidDataException(W500Localization.ProgramText("Das Dokumentpaket enthält nicht aufgeführte Dateien."));
                             Directory.CreateDirectory(staging);
@@ -192,6 +196,18 @@ namespace ZenneRia
             {
                 return new W6328DocumentImportResult { Success = false, Message = W500Localization.ProgramText("Das Dokumentpaket wurde nicht übernommen.") + "\r\n\r\n" + ex.Message };
             }
+        }
+
+        /// <summary>
+        /// True when W6328-DOKUMENTE.sig holds, in Base64, an RSA signature over the manifest's
+        /// UTF-8 bytes that the public key of W6320ProLicense verifies.
+        /// </summary>
+        private static bool SignedByVendor(ZipArchive archive, string manifestText)
+        {
+            ZipArchiveEntry[] signatures = archive.Entries.Where(x => x.FullName == SignatureName).ToArray();
+            if (signatures.Length != 1 || signatures[0].Length > 4096) return false;
+            try { using (StreamReader reader = new StreamReader(signatures[0].Open(), Encoding.ASCII)) return W6320ProLicense.VerifySignature(Encoding.UTF8.GetBytes(manifestText), Convert.FromBase64String(reader.ReadToEnd().Trim())); }
+            catch (FormatException) { return false; }
         }
 
         private static void TryDelete(string folder)

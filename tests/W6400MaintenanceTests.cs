@@ -162,48 +162,43 @@ namespace ZenneRia.Tests
 
         /// <summary>
         /// A .wdu package: manifest plus one German short manual written by the program's own PDF
-        /// writer. tamper changes the listed checksum.
+        /// writer and, with a signer, the manifest's signature by that key.
         /// </summary>
-        private string DocumentPackage(int revision, bool tamper)
+        private string DocumentPackage(RSACryptoServiceProvider signer)
         {
             string pdf = Path.Combine(folder, "kurz.pdf");
             W1101ReportWriter.WritePdf(pdf, "Kurzhandbuch", new List<List<string>> { new List<string> { "Seite eins" }, new List<string> { "Seite zwei" } });
             byte[] bytes = File.ReadAllBytes(pdf);
             string sha;
             using (SHA256 hash = SHA256.Create()) sha = string.Concat(hash.ComputeHash(bytes).Select(x => x.ToString("x2")));
-            if (tamper) sha = new string('0', 64);
-            string manifest = "{\"format\":\"MILELOR-DOKUMENTPAKET-1\",\"revision\":" + revision + ",\"date\":\"2027-01-15\",\"documents\":[{\"language\":\"DE\",\"role\":\"KURZ\",\"file\":\"BW-Kurzhandbuch.pdf\",\"pages\":2,\"sha256\":\"" + sha + "\"}]}";
-            string package = Path.Combine(folder, "dokumente-" + revision + (tamper ? "-x" : "") + ".wdu");
+            string manifest = "{\"format\":\"MILELOR-DOKUMENTPAKET-1\",\"revision\":3,\"date\":\"2027-01-15\",\"documents\":[{\"language\":\"DE\",\"role\":\"KURZ\",\"file\":\"BW-Kurzhandbuch.pdf\",\"pages\":2,\"sha256\":\"" + sha + "\"}]}";
+            string package = Path.Combine(folder, "dokumente-" + Guid.NewGuid().ToString("N") + ".wdu");
             using (ZipArchive zip = ZipFile.Open(package, ZipArchiveMode.Create))
             {
                 using (var writer = new StreamWriter(zip.CreateEntry(W6328DocumentUpdater.ManifestName).Open(), new UTF8Encoding(false))) writer.Write(manifest);
                 using (Stream entry = zip.CreateEntry("DE/BW-Kurzhandbuch.pdf").Open()) entry.Write(bytes, 0, bytes.Length);
+                if (signer != null)
+                    using (var writer = new StreamWriter(zip.CreateEntry(W6328DocumentUpdater.SignatureName).Open())) writer.Write(Convert.ToBase64String(signer.SignData(Encoding.UTF8.GetBytes(manifest), CryptoConfig.MapNameToOID("SHA256"))));
             }
             return package;
         }
 
+        /// <summary>
+        /// A package without signature and one signed by a key the test makes, not the program's,
+        /// are refused; the help centre still finds no documents.
+        /// </summary>
         [Fact]
-        public void DocumentPackageInstallsAndBrokenOneIsRefused()
+        public void UnsignedOrForeignSignedDocumentPackageIsRefused()
         {
             W6328DocumentUpdater.DocumentRoot = Path.Combine(folder, "DOKUMENTE");
+            using (var foreign = new RSACryptoServiceProvider(2048))
+                foreach (string package in new[] { DocumentPackage(null), DocumentPackage(foreign) })
+                {
+                    W6328DocumentImportResult result = W6328DocumentUpdater.Import(package);
+                    Assert.False(result.Success);
+                    Assert.Contains("keine gültige Signatur", result.Message);
+                }
             Assert.False(W6328DocumentUpdater.HasInstalledDocumentSet);
-
-            W6328DocumentImportResult result = W6328DocumentUpdater.Import(DocumentPackage(3, false));
-            Assert.True(result.Success, result.Message);
-            Assert.Equal("3", result.Revision);
-            Assert.True(W6328DocumentUpdater.HasInstalledDocumentSet);
-            // The help centre looks documents up through MainForm; English falls back to German.
-            object[] args = { "EN", "KURZ", 0 };
-            string path = (string)Call(null, "ExternalDocumentPath", args);
-            Assert.Equal(Path.Combine(folder, "DOKUMENTE", "DE", "BW-Kurzhandbuch.pdf"), path);
-            Assert.Equal(2, args[2]);
-
-            W6328DocumentImportResult broken = W6328DocumentUpdater.Import(DocumentPackage(4, true));
-            Assert.False(broken.Success);
-            W6328DocumentImportResult older = W6328DocumentUpdater.Import(DocumentPackage(2, false));
-            Assert.False(older.Success);
-            Assert.StartsWith("3", W6328DocumentUpdater.DocumentRevisionText);
-            Assert.True(File.Exists(path));
         }
     }
 }
