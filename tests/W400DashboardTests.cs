@@ -11,16 +11,13 @@ namespace ZenneRia.Tests
     [Collection("MainForm")]
     public class W400DashboardTests
     {
-        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
-        private static T Get<T>(MainForm form, string field) { return (T)typeof(MainForm).GetField(field, Any).GetValue(form); }
-
         /// <summary>
-        /// Starts the dashboard as Main does and opens a tile's target; every modal window is handed
-        /// to answer (which closes it, or returns true when it handled it) by a timer, and the run is
-        /// bounded. Returns the type names of the modal windows seen.
+        /// Starts the dashboard as Main does and calls one of its methods with target once it is
+        /// shown. A timer hands every modal window to answer, which returns true while it keeps
+        /// the window open, and closes the others; the run is bounded. Gives the types of the
+        /// windows seen.
         /// </summary>
-        private static List<string> OpenFromDashboard(string target, Func<Form, bool> answer)
+        private static List<string> RunDashboard(string method, string target, Func<Form, bool> answer)
         {
             var opened = new List<string>();
             Exception failure = null;
@@ -37,14 +34,14 @@ namespace ZenneRia.Tests
                         foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f != dashboard && f.Visible && f.Modal).ToList())
                         {
                             opened.Add(form.GetType().Name);
-                            if (!answer(form)) form.Close();
+                            if (answer == null || DateTime.UtcNow > deadline || !answer(form)) form.Close();
                         }
                         if (DateTime.UtcNow > deadline) Application.ExitThread();
                     };
                     closer.Start();
                     dashboard.Shown += delegate
                     {
-                        try { typeof(W400DashboardForm).GetMethod("OpenWTarget", Any).Invoke(dashboard, new object[] { target }); }
+                        try { typeof(W400DashboardForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dashboard, new object[] { target }); }
                         catch (TargetInvocationException ex) { failure = ex.InnerException; }
                         // Ends the message loop without the exit prompt and the final server backup.
                         Application.ExitThread();
@@ -57,6 +54,17 @@ namespace ZenneRia.Tests
             return opened;
         }
 
+        private static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control child in root.Controls)
+            {
+                yield return child;
+                foreach (Control inner in All(child)) yield return inner;
+            }
+        }
+
+        private static T Get<T>(MainForm form, string field) { return (T)typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form); }
+
         /// <summary>
         /// Tile 1.0 after a restart: the workspace shows BW-01 … BW-05 and lists a competition that
         /// was saved before, by date and name.
@@ -64,9 +72,8 @@ namespace ZenneRia.Tests
         [Fact]
         public void MainWorkspaceShowsItsSectionsAndTheSavedCompetitions()
         {
-            string subfolder = W1703EditionConfig.DataSubfolder;
+            string subfolder = W1703EditionConfig.DataSubfolder, message;
             W6100MultiUser.Initialize(W1703DataSeparation.WCompetitionFile(subfolder), W1703DataSeparation.SharedFile(subfolder));
-            string message;
             Assert.True(W6100MultiUser.SetServerEnabled(false, out message), message);
             long generation;
             AppData data = W6100MultiUser.LoadAuthoritativeData(out generation);
@@ -77,7 +84,7 @@ namespace ZenneRia.Tests
             {
                 int panels = -1;
                 List<string> history = null;
-                List<string> opened = OpenFromDashboard("main", form =>
+                List<string> opened = RunDashboard("OpenWTarget", "main", form =>
                 {
                     MainForm workspace = form as MainForm;
                     if (workspace == null) return false;
@@ -104,17 +111,16 @@ namespace ZenneRia.Tests
         [Fact]
         public void ResultEntryFromTheAnalysisHubShowsTheWorkspaceAtTheEntrySection()
         {
-            bool clicked = false;
+            bool clicked = false, entryInView = false;
             string status = null;
-            bool entryInView = false;
-            OpenFromDashboard("analysis", form =>
+            RunDashboard("OpenWTarget", "analysis", form =>
             {
                 MainForm workspace = form as MainForm;
                 if (workspace != null)
                 {
                     TableLayoutPanel layout = Get<TableLayoutPanel>(workspace, "mainLayout");
-                    status = Get<Label>(workspace, "lblStatus").Text;
                     Control entry = Get<Control>(workspace, "entryGroupControl");
+                    status = Get<Label>(workspace, "lblStatus").Text;
                     entryInView = entry.Top >= 0 && entry.Top < layout.ClientSize.Height / 2;
                     return false;
                 }
@@ -128,13 +134,28 @@ namespace ZenneRia.Tests
             Assert.True(entryInView);
         }
 
-        private static IEnumerable<Control> All(Control root)
+        /// <summary>
+        /// Tile 4.0 opens the catalogue centre; its entry 4.7 opens the reference catalogues with
+        /// the federations and formats of one JSON catalogue and the classes of the other.
+        /// </summary>
+        [Fact]
+        public void CatalogueCentreOpensTheReferenceCatalogues()
         {
-            foreach (Control child in root.Controls)
+            bool clicked = false;
+            List<int> rows = null;
+            RunDashboard("ActivateTile", "catalog", form =>
             {
-                yield return child;
-                foreach (Control inner in All(child)) yield return inner;
-            }
+                if (form.Text.StartsWith("4.7 ", StringComparison.Ordinal)) { rows = All(form).OfType<DataGridView>().Select(x => x.Rows.Count).ToList(); return false; }
+                Button reference = All(form).OfType<Button>().FirstOrDefault(x => x.Text.StartsWith("4.7 ", StringComparison.Ordinal));
+                if (reference == null || rows != null) return false;
+                // Clicked after this tick, as a user's click comes from the message loop.
+                if (!clicked) form.BeginInvoke((Action)reference.PerformClick);
+                clicked = true;
+                return true;
+            });
+            Assert.NotNull(rows);
+            Assert.Equal(3, rows.Count);
+            Assert.All(rows, x => Assert.True(x > 0));
         }
     }
 }
