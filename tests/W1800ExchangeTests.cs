@@ -51,6 +51,9 @@ namespace ZenneRia.Tests
         private static void AnswerDialogs(Action action, string path)
         {
             var answered = new HashSet<Form>();
+            // Mono's save dialog opens in the desktop folder and refuses any file while that
+            // folder is missing, as on a fresh CI account.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             Stopwatch watch = Stopwatch.StartNew();
             using (var timer = new Timer { Interval = 100 })
             {
