@@ -229,7 +229,7 @@ namespace ZenneRia
             if (btnAddParticipant != null) btnAddParticipant.Enabled = !clientMode && !readOnlyMode;
             if (btnDeleteParticipant != null) btnDeleteParticipant.Enabled = !clientMode && !readOnlyMode;
             if (btnParticipantDetails != null) btnParticipantDetails.Enabled = !clientMode && !readOnlyMode;
-            foreach (Button button in serverHeaderButtons) if (button != null && clientMode) button.Enabled = false;
+            if (clientMode) foreach (Button button in serverHeaderButtons) if (button != null) button.Enabled = false;
             if (clientMode && lblStatus != null) W500Localization.SetToolTip(fieldToolTip, lblStatus, "Ergebnis-Arbeitsplatz: Nur Serien, Korrektur, Stechwert, Priorität und Ergebnisnotiz sind änderbar.");
         }
 

@@ -62,7 +62,7 @@ namespace ZenneRia
             Line(text, W6400Text.T("LabelComputer"), Environment.MachineName);
             Line(text, W500Localization.ProgramText("Betriebssystem"), Environment.OSVersion.VersionString + (Environment.Is64BitOperatingSystem ? " (64 Bit)" : " (32 Bit)"));
             Line(text, W500Localization.ProgramText("Laufzeit"), Environment.Version.ToString() + (Environment.Is64BitProcess ? " (64-Bit-Prozess)" : " (32-Bit-Prozess)"));
-            Line(text, W500Localization.ProgramText("Programm"), W400Edition.VersionText + " · " + W500Localization.ProgramText("Interne Build-ID: ") + W1703EditionConfig.TechnicalVersion + " · " + AppDomain.CurrentDomain.BaseDirectory);
+            Line(text, W500Localization.ProgramText("Programm"), ProgramVersion() + " · " + AppDomain.CurrentDomain.BaseDirectory);
             Line(text, W500Localization.ProgramText("Sprache"), W500Localization.CurrentLanguageName + " / " + CultureInfo.CurrentCulture.Name);
             Line(text, W6400Text.T("LabelLicense"), Safe(() => W6320ProLicense.StatusText));
             Line(text, W6400Text.T("ConfiguredRole"), Safe(() => W6400Text.NetworkRoleText(W6100MultiUser.ConfiguredRole)));
@@ -110,7 +110,7 @@ namespace ZenneRia
             section(W500Localization.ProgramText("Installation"));
             row(W6400Text.T("LabelComputer"), Environment.MachineName);
             row(W500Localization.ProgramText("Programmordner"), AppDomain.CurrentDomain.BaseDirectory);
-            row(W500Localization.ProgramText("Programmversion"), W400Edition.VersionText + " · " + W500Localization.ProgramText("Interne Build-ID: ") + W1703EditionConfig.TechnicalVersion);
+            row(W500Localization.ProgramText("Programmversion"), ProgramVersion());
             row(W500Localization.ProgramText("Betriebssystem"), Environment.OSVersion.VersionString);
             row(W500Localization.ProgramText("Datenordner"), dataDirectory);
             row(W6400Text.T("ConfiguredRole"), Safe(() => W6400Text.NetworkRoleText(W6100MultiUser.ConfiguredRole)));
@@ -277,6 +277,11 @@ namespace ZenneRia
         }
 
         private static void Line(StringBuilder text, string label, string value) { text.AppendLine(label + ": " + value); }
+
+        /// <summary>
+        /// The program's version as 11.10 shows it: the visible version and the internal build id.
+        /// </summary>
+        private static string ProgramVersion() { return W400Edition.VersionText + " · " + W500Localization.ProgramText("Interne Build-ID: ") + W1703EditionConfig.TechnicalVersion; }
 
         private static string Safe(Func<string> value)
         {
