@@ -21,14 +21,14 @@ namespace ZenneRia.Tests
     {
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
-        private static object Call(MainForm form, string name, params object[] args)
+        internal static object Call(MainForm form, string name, params object[] args)
         {
             MethodInfo method = typeof(MainForm).GetMethods(Any).Single(x => x.Name == name && x.GetParameters().Length == args.Length);
             try { return method.Invoke(form, args); }
             catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
         }
 
-        private static T Get<T>(MainForm form, string field) { return (T)typeof(MainForm).GetField(field, Any).GetValue(form); }
+        internal static T Get<T>(MainForm form, string field) { return (T)typeof(MainForm).GetField(field, Any).GetValue(form); }
 
         /// <summary>
         /// Raises SelectionChangeCommitted, as a user's choice in the list does.

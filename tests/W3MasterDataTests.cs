@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Xml.Linq;
 using Xunit;
@@ -29,13 +28,6 @@ namespace ZenneRia.Tests
 
         public void Dispose() { try { Directory.Delete(folder, true); } catch { } }
 
-        private static object Call(MainForm form, string name, params object[] args)
-        {
-            MethodInfo method = typeof(MainForm).GetMethods(Any).Single(x => x.Name == name && x.GetParameters().Length == args.Length);
-            try { return method.Invoke(form, args); }
-            catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
-        }
-
         /// <summary>
         /// Creates the main form as the program does. A message shown while it starts (for
         /// example a data folder that cannot be loaded) is closed by a UI timer so it cannot block.
@@ -56,7 +48,6 @@ namespace ZenneRia.Tests
             return form;
         }
 
-        private static T Get<T>(MainForm form, string field) { return (T)typeof(MainForm).GetField(field, Any).GetValue(form); }
 
         private static void Set(MainForm form, string field, object value) { typeof(MainForm).GetField(field, Any).SetValue(form, value); }
 
@@ -154,13 +145,13 @@ namespace ZenneRia.Tests
             InstallCatalog();
             using (var form = NewForm())
             {
-                AppData data = Get<AppData>(form, "data");
+                AppData data = MainFormCompetitionTests.Get<AppData>(form, "data");
                 // The import steps of ImportExcelRegistration for each member row.
                 foreach (Dictionary<string, string> row in import.MemberRows)
                 {
-                    MemberRecord member = (MemberRecord)Call(form, "FindExistingMember", row, import.GuestClub);
+                    MemberRecord member = (MemberRecord)MainFormCompetitionTests.Call(form, "FindExistingMember", row, import.GuestClub);
                     if (member == null) { member = new MemberRecord(); data.Members.Add(member); }
-                    Call(form, "FillMember", member, row, import.GuestClub, row["Melde-ID"]);
+                    MainFormCompetitionTests.Call(form, "FillMember", member, row, import.GuestClub, row["Melde-ID"]);
                 }
                 MemberRecord lena = data.Members.Single(x => x.ExternalId == "1" && x.Club == guest);
                 MemberRecord jonas = data.Members.Single(x => x.ExternalId == "2" && x.Club == guest);
@@ -178,12 +169,12 @@ namespace ZenneRia.Tests
                 Assert.Equal(club.OrganizationCode + "-0001", lena.UserCode);
                 Assert.Equal(club.OrganizationCode + "-0002", jonas.UserCode);
                 Assert.All(new[] { lena, jonas }, m => Assert.Single(data.Memberships, x => x.MemberId == m.Id && x.OrganizationId == club.Id && x.IsPrimary));
-                Assert.True((bool)Call(form, "IsKnownDisciplineCode", import.StartRows[0]["Disziplin"]));
+                Assert.True((bool)MainFormCompetitionTests.Call(form, "IsKnownDisciplineCode", import.StartRows[0]["Disziplin"]));
 
                 // Importing the same file again updates the two members instead of adding them.
                 int count = data.Members.Count;
                 foreach (Dictionary<string, string> row in XlsxLite.ReadRegistrationTemplate(file).MemberRows)
-                    Assert.NotNull(Call(form, "FindExistingMember", row, import.GuestClub));
+                    Assert.NotNull(MainFormCompetitionTests.Call(form, "FindExistingMember", row, import.GuestClub));
                 Assert.Equal(count, data.Members.Count);
             }
         }
@@ -214,13 +205,13 @@ namespace ZenneRia.Tests
                 data.Competitions.Add(new CompetitionRecord { Name = "Vereinsmeisterschaft", Date = new DateTime(2027, 2, 1), HostClub = "SV Morgenrot" });
                 // Creating and removing both set this flag; it records that demo data was offered.
                 data.Settings.K2DemoDataProvisioned = true;
-                Call(form, "NormalizeLoadedData", data);
+                MainFormCompetitionTests.Call(form, "NormalizeLoadedData", data);
                 string competitionsBefore = W3DataTools.Snapshot(data.Competitions);
                 string sharedBefore = W1703DataSeparation.SharedFingerprint(data);
                 Assert.NotNull(W3DataTools.FindByShortName(data, "DSB"));
 
                 W1713DemoDataResult created = W1713DemoData.CreateOrReplace(data);
-                Call(form, "NormalizeLoadedData", data);
+                MainFormCompetitionTests.Call(form, "NormalizeLoadedData", data);
                 Assert.Equal(4, created.Clubs);
                 Assert.Equal(24, created.Members);
                 Assert.True(W1713DemoData.Exists(data));
@@ -228,7 +219,7 @@ namespace ZenneRia.Tests
                 Assert.Equal(4, data.ClubDirectory.Count(x => x.IsDemo));
 
                 W1713DemoData.Remove(data);
-                Call(form, "NormalizeLoadedData", data);
+                MainFormCompetitionTests.Call(form, "NormalizeLoadedData", data);
                 Assert.False(W1713DemoData.Exists(data));
                 Assert.Equal(competitionsBefore, W3DataTools.Snapshot(data.Competitions));
                 Assert.Equal(sharedBefore, W1703DataSeparation.SharedFingerprint(data));
@@ -314,11 +305,11 @@ namespace ZenneRia.Tests
             string bad = Path.Combine(catalogFolder, "Zusatz-Test-" + Guid.NewGuid().ToString("N") + ".xml");
             using (var form = NewForm())
             {
-                var disciplines = Get<Dictionary<string, DisciplineProfile>>(form, "disciplines");
+                var disciplines = MainFormCompetitionTests.Get<Dictionary<string, DisciplineProfile>>(form, "disciplines");
                 Set(form, "catalogLoadFailure", "");
                 disciplines.Clear();
-                Call(form, "LoadExternalDisciplineCatalogs");
-                Assert.Equal("", Get<string>(form, "catalogLoadFailure"));
+                MainFormCompetitionTests.Call(form, "LoadExternalDisciplineCatalogs");
+                Assert.Equal("", MainFormCompetitionTests.Get<string>(form, "catalogLoadFailure"));
                 int declared = (int)XDocument.Load(RepositoryCatalog()).Root.Attribute("Records");
                 Assert.Equal(declared, disciplines.Count);
                 DisciplineProfile indoor = disciplines["DSB|Bogen|6.20"];
@@ -334,8 +325,8 @@ namespace ZenneRia.Tests
                 {
                     File.WriteAllText(bad, "<DisciplineCatalog Stand=\"2026-07-21\" Records=\"2\">" +
                         "<Discipline Federation=\"Verein\" WeaponType=\"Bogen\" Code=\"V1\" Name=\"Vereinsrunde\" Selectable=\"false\" /></DisciplineCatalog>", Encoding.UTF8);
-                    Call(form, "LoadExternalDisciplineCatalogs");
-                    Assert.Contains("Records stimmt nicht", Get<string>(form, "catalogLoadFailure"));
+                    MainFormCompetitionTests.Call(form, "LoadExternalDisciplineCatalogs");
+                    Assert.Contains("Records stimmt nicht", MainFormCompetitionTests.Get<string>(form, "catalogLoadFailure"));
                     Assert.Equal(declared, disciplines.Count);
                     Assert.False(disciplines.ContainsKey("Verein|Bogen|V1"));
                 }

@@ -54,17 +54,6 @@ namespace ZenneRia.Tests
             return opened;
         }
 
-        private static IEnumerable<Control> All(Control root)
-        {
-            foreach (Control child in root.Controls)
-            {
-                yield return child;
-                foreach (Control inner in All(child)) yield return inner;
-            }
-        }
-
-        private static T Get<T>(MainForm form, string field) { return (T)typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form); }
-
         /// <summary>
         /// Tile 1.0 after a restart: the workspace shows BW-01 … BW-05 and lists a competition that
         /// was saved before, by date and name.
@@ -88,8 +77,8 @@ namespace ZenneRia.Tests
                 {
                     MainForm workspace = form as MainForm;
                     if (workspace == null) return false;
-                    panels = Get<TableLayoutPanel>(workspace, "mainLayout").Controls.Count;
-                    history = Get<ComboBox>(workspace, "cmbHistory").Items.Cast<object>().Select(x => x.ToString()).ToList();
+                    panels = MainFormCompetitionTests.Get<TableLayoutPanel>(workspace, "mainLayout").Controls.Count;
+                    history = MainFormCompetitionTests.Get<ComboBox>(workspace, "cmbHistory").Items.Cast<object>().Select(x => x.ToString()).ToList();
                     return false;
                 });
                 Assert.Contains(nameof(MainForm), opened);
@@ -118,15 +107,15 @@ namespace ZenneRia.Tests
                 MainForm workspace = form as MainForm;
                 if (workspace != null)
                 {
-                    TableLayoutPanel layout = Get<TableLayoutPanel>(workspace, "mainLayout");
-                    Control entry = Get<Control>(workspace, "entryGroupControl");
-                    status = Get<Label>(workspace, "lblStatus").Text;
+                    TableLayoutPanel layout = MainFormCompetitionTests.Get<TableLayoutPanel>(workspace, "mainLayout");
+                    Control entry = MainFormCompetitionTests.Get<Control>(workspace, "entryGroupControl");
+                    status = MainFormCompetitionTests.Get<Label>(workspace, "lblStatus").Text;
                     entryInView = entry.Top >= 0 && entry.Top < layout.ClientSize.Height / 2;
                     return false;
                 }
                 if (clicked || form.Text != "3.0 Ergebnisse und Auswertungen") return false;
                 clicked = true;
-                All(form).OfType<Button>().First(x => x.Text == "3.1 Ergebniserfassung - BW-03").PerformClick();
+                MainFormCompetitionTests.All(form).OfType<Button>().First(x => x.Text == "3.1 Ergebniserfassung - BW-03").PerformClick();
                 return true;
             });
             Assert.True(clicked);
@@ -145,8 +134,8 @@ namespace ZenneRia.Tests
             List<int> rows = null;
             RunDashboard("ActivateTile", "catalog", form =>
             {
-                if (form.Text.StartsWith("4.7 ", StringComparison.Ordinal)) { rows = All(form).OfType<DataGridView>().Select(x => x.Rows.Count).ToList(); return false; }
-                Button reference = All(form).OfType<Button>().FirstOrDefault(x => x.Text.StartsWith("4.7 ", StringComparison.Ordinal));
+                if (form.Text.StartsWith("4.7 ", StringComparison.Ordinal)) { rows = MainFormCompetitionTests.All(form).OfType<DataGridView>().Select(x => x.Rows.Count).ToList(); return false; }
+                Button reference = MainFormCompetitionTests.All(form).OfType<Button>().FirstOrDefault(x => x.Text.StartsWith("4.7 ", StringComparison.Ordinal));
                 if (reference == null || rows != null) return false;
                 // Clicked after this tick, as a user's click comes from the message loop.
                 if (!clicked) form.BeginInvoke((Action)reference.PerformClick);
