@@ -416,15 +416,16 @@ namespace ZenneRia
                     // The stored data is reloaded here, with its generation, instead of using the
                     // in-memory copy. The emergency snapshot and the later save both build on that
                     // reloaded state.
-                    originalData = W6100MultiUser.LoadAuthoritativeData(out originalLoadedGeneration);
-                    NormalizeLoadedData(originalData);
+                    long authoritativeGeneration;
+                    AppData authoritativeData = W6100MultiUser.LoadAuthoritativeData(out authoritativeGeneration);
+                    NormalizeLoadedData(authoritativeData);
                     emergencySnapshotName = W6100DataSafety.CreateVerifiedMergedSnapshot(
-                        originalData,
+                        authoritativeData,
                         Path.Combine(dataDirectory, "Datenrettung"),
                         "NOTFALL-VOR-WIEDERHERSTELLUNG");
                     NormalizeLoadedData(restored);
                     restored.Settings.BackupFolder = Path.GetDirectoryName(dialog.FileName) ?? "";
-                    savedRestoredData = W6100MultiUser.SaveAuthoritativeData(restored, originalLoadedGeneration);
+                    savedRestoredData = W6100MultiUser.SaveAuthoritativeData(restored, authoritativeGeneration);
                     // Completing maintenance is the last step in the try block. The flag is set
                     // only after it, so the finally block cancels maintenance on every failure
                     // path before this point.
