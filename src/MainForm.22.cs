@@ -73,8 +73,8 @@ namespace ZenneRia
                 data = saved;
                 NormalizeLoadedData(data);
                 // The competition is looked up by id in the saved data. If the id is empty or not
-                // found, the previous in-memory object is kept.
-                current = !string.IsNullOrWhiteSpace(currentId)
+                // found, or unsaved edits exist, the previous in-memory object is kept.
+                current = !dirty && !string.IsNullOrWhiteSpace(currentId)
                     ? data.Competitions.FirstOrDefault(x => x != null && x.Id == currentId)
                       ?? currentSnapshot : currentSnapshot;
                 // The unsaved-changes flag survives only when current is still the same object as
@@ -167,7 +167,7 @@ namespace ZenneRia
                 }
                 else
                 {
-                    current = !string.IsNullOrWhiteSpace(currentId)
+                    current = !dirty && !string.IsNullOrWhiteSpace(currentId)
                         ? data.Competitions.FirstOrDefault(x => x != null && x.Id == currentId)
                           ?? currentSnapshot : currentSnapshot;
                     // The same rule applies as after creation: the dirty flag is kept only if

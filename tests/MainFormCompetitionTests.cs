@@ -105,7 +105,7 @@ namespace ZenneRia.Tests
         /// New competition in 2027 with the smallest scored DSB catalogue profile, chosen through
         /// the federation, weapon type and discipline combos.
         /// </summary>
-        private static DisciplineProfile StartCatalogueCompetition(MainForm form)
+        internal static DisciplineProfile StartCatalogueCompetition(MainForm form)
         {
             Call(form, "NewCompetition", false);
             DisciplineProfile profile = Get<Dictionary<string, DisciplineProfile>>(form, "disciplines").Values

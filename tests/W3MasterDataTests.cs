@@ -224,6 +224,28 @@ namespace ZenneRia.Tests
                 Assert.Equal(competitionsBefore, W3DataTools.Snapshot(data.Competitions));
                 Assert.Equal(sharedBefore, W1703DataSeparation.SharedFingerprint(data));
             }
+
+            // Through the workspace's 9.0 menu: an unsaved change to the open, saved competition
+            // is kept while demo data is created and removed.
+            using (var workspace = MainFormCompetitionTests.NewForm())
+            {
+                MainFormCompetitionTests.StartCatalogueCompetition(workspace);
+                WithDialog(() => MainFormCompetitionTests.Call(workspace, "SaveCurrentCompetition"), dialog => false);
+                Set(workspace, "dirtyTrackingEnabled", true);
+                MainFormCompetitionTests.Get<System.Windows.Forms.TextBox>(workspace, "txtCompetitionName").Text = "Frühjahrspokal 2027 (Halle)";
+                CompetitionRecord open = MainFormCompetitionTests.Get<CompetitionRecord>(workspace, "current");
+                Func<System.Windows.Forms.Form, bool> yes = dialog =>
+                {
+                    var button = All(dialog).OfType<System.Windows.Forms.Button>().FirstOrDefault(x => x.Text == "Yes");
+                    if (button != null) button.PerformClick();
+                    return button != null;
+                };
+                WithDialog(() => MainFormCompetitionTests.Call(workspace, "CreateK2DemoData"), yes);
+                Assert.True(W1713DemoData.Exists(MainFormCompetitionTests.Get<AppData>(workspace, "data")));
+                WithDialog(() => MainFormCompetitionTests.Call(workspace, "DeleteK2DemoData"), yes);
+                Assert.Same(open, MainFormCompetitionTests.Get<CompetitionRecord>(workspace, "current"));
+                Assert.True(MainFormCompetitionTests.Get<bool>(workspace, "hasUnsavedChanges"));
+            }
         }
 
         /// <summary>
