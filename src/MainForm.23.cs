@@ -120,18 +120,24 @@ namespace ZenneRia
                     return;
                 }
 
-                // The source is only read. Files are copied into the new folder and the legacy
+                // The source is only read. Files are copied into a staging folder beside the new
+                // folder, which is moved into place only once complete, and the legacy
                 // installation is left as it was, as the note below tells the user.
-                CopyDirectoryRecursive(sourceDataFolder, targetDataFolder);
+                string stagingFolder = targetDataFolder.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar) + ".kopie.tmp";
+                if (System.IO.Directory.Exists(stagingFolder)) System.IO.Directory.Delete(stagingFolder, true);
+                CopyDirectoryRecursive(sourceDataFolder, stagingFolder);
                 // The note is written only after the copy has finished. Its presence also makes
                 // the early-return check above true on every later start.
                 System.IO.File.WriteAllText(
-                    System.IO.Path.Combine(targetDataFolder, "DATENKOPIE-IN-STABILEN-MILELOR-DATENORDNER.txt"),
+                    System.IO.Path.Combine(stagingFolder, "DATENKOPIE-IN-STABILEN-MILELOR-DATENORDNER.txt"),
                     "Beim ersten Start von MILELOR-2.4.0.0 wurden vorhandene MILELOR-Daten ausschließlich als Kopie in den dauerhaft gleichbleibenden Datenordner übernommen." + Environment.NewLine +
                     "Die vorhandene Installation und ihr Datenordner bleiben unverändert." + Environment.NewLine +
                     "Quelle: " + sourceDataFolder + Environment.NewLine +
                     "Ziel: " + targetDataFolder + Environment.NewLine +
                     "Zeit: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"));
+                // The target holds no file at this point, so removing its empty folders loses nothing.
+                if (System.IO.Directory.Exists(targetDataFolder)) System.IO.Directory.Delete(targetDataFolder, true);
+                System.IO.Directory.Move(stagingFolder, targetDataFolder);
             }
             catch (Exception ex)
             {
