@@ -62,8 +62,8 @@ namespace ZenneRia
                 W6400Text.T("FirewallTitle"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
             try {
                 // The rules apply to the private profile only, so public networks are not opened.
-                RunElevatedNetsh("advfirewall firewall add rule name=\"MILELOR Bogensport-Manager TCP 52100\" dir=in action=allow protocol=TCP localport=52100 profile=private");
-                RunElevatedNetsh("advfirewall firewall add rule name=\"MILELOR Bogensport-Manager UDP 52101\" dir=in action=allow protocol=UDP localport=52101 profile=private");
+                RunElevatedNetsh("advfirewall firewall add rule name=\"MILELOR Bogensport-Manager TCP 52200,52201\" dir=in action=allow protocol=TCP localport=52200,52201 profile=private");
+                RunElevatedNetsh("advfirewall firewall add rule name=\"MILELOR Bogensport-Manager UDP 52201\" dir=in action=allow protocol=UDP localport=52201 profile=private");
                 string historyError;
                 bool historyTracked = W6400OperationStore.RecordEvent(dataDirectory, W6400Text.T("EventNetwork"), W6400Text.T("EventFirewallRequested"), out historyError);
                 W500Localization.ShowMessage(owner,
