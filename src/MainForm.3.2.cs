@@ -16,6 +16,8 @@ namespace ZenneRia
         {
             private readonly double liftMillimetres;
             private readonly HashSet<Control> stationaryControls = new HashSet<Control>();
+            // Per child: the unshortened height (Key) and the height it was given after shortening (Value).
+            private readonly Dictionary<Control, KeyValuePair<int, int>> stationaryHeights = new Dictionary<Control, KeyValuePair<int, int>>();
             private bool applyingStationaryBounds;
             private Rectangle lastRequestedBounds;
             private Rectangle lastAppliedBounds;
@@ -94,9 +96,13 @@ namespace ZenneRia
                         if (control != null && !control.IsDisposed && ReferenceEquals(control.Parent, this))
                         {
                             Rectangle bounds = control.Bounds;
+                            int height = bounds.Height;
+                            KeyValuePair<int, int> last;
+                            if (stationaryHeights.TryGetValue(control, out last) && last.Value == height) height = last.Key;
                             // Example: with a lift of 8 px, a child at Y 20 with height 30 moves
                             // to Y 28 with height 22. The height never drops below 1.
-                            control.SetBounds(bounds.X, bounds.Y + lift, bounds.Width, Math.Max(1, bounds.Height - lift), BoundsSpecified.Y | BoundsSpecified.Height);
+                            control.SetBounds(bounds.X, bounds.Y + lift, bounds.Width, Math.Max(1, height - lift), BoundsSpecified.Y | BoundsSpecified.Height);
+                            stationaryHeights[control] = new KeyValuePair<int, int>(height, control.Height);
                         }
                 }
                 finally { ResumeLayout(false); applyingStationaryBounds = false; }
