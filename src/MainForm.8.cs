@@ -56,13 +56,17 @@ namespace ZenneRia
                     mainLayout.RowStyles.Clear();
                 }
 
+                // The Percent row's share of the available height, which the scroll area below
+                // keeps for BW-04 and BW-05 when the fixed rows take more than is available.
+                int lowerShare;
                 if (portraitOrNarrow)
                 {
                     // Both rows are clamped to fixed ranges. With 876 available, 271 becomes 438
                     // and 402 becomes 580. Together they use 1018, more than is available, so the
-                    // Percent row is left with whatever space remains, if any.
+                    // Percent row keeps its own share, 201, below them in the scroll area.
                     int completionHeight = Math.Max(438, Math.Min(558, (int)(available * 0.31)));
                     int upperHeight = Math.Max(580, Math.Min(700, (int)(available * 0.46)));
+                    lowerShare = available - (int)(available * 0.31) - (int)(available * 0.46);
                     if (structureChanged)
                     {
                         mainLayout.ColumnCount = 2;
@@ -94,6 +98,7 @@ namespace ZenneRia
                     // With 876 available, 0.68 gives 595, which already lies within 590..704. With
                     // 1200 available, 816 is cut to 704.
                     int upperHeight = Math.Max(590, Math.Min(704, (int)(available * 0.68)));
+                    lowerShare = available - (int)(available * 0.68);
                     if (structureChanged)
                     {
                         mainLayout.ColumnCount = 3;
@@ -122,10 +127,11 @@ namespace ZenneRia
                 }
 
                 // Mono's AutoScroll leaves docked panels out of the scroll area: the fixed rows
-                // give its height, so BW-03 … BW-05 can be scrolled to (W1805GoTo).
+                // and the Percent row's share give its height, so BW-03 … BW-05 can be scrolled
+                // to (W1805GoTo).
                 float fixedRows = 0;
                 foreach (RowStyle style in mainLayout.RowStyles) if (style.SizeType == SizeType.Absolute) fixedRows += style.Height;
-                mainLayout.AutoScrollMinSize = new Size(0, (int)fixedRows + mainLayout.Padding.Vertical);
+                mainLayout.AutoScrollMinSize = new Size(0, (int)fixedRows + lowerShare + mainLayout.Padding.Vertical);
 
                 // This is recorded only after the rebuild succeeds. If an exception is thrown, the
                 // next call still sees a change and rebuilds again.

@@ -73,16 +73,22 @@ namespace ZenneRia.Tests
             {
                 int panels = -1;
                 List<string> history = null;
+                List<Control> lowerRow = null;
+                Control entry = null;
                 List<string> opened = RunDashboard("OpenWTarget", "main", form =>
                 {
                     MainForm workspace = form as MainForm;
                     if (workspace == null) return false;
                     panels = MainFormCompetitionTests.Get<TableLayoutPanel>(workspace, "mainLayout").Controls.Count;
+                    entry = MainFormCompetitionTests.Get<Control>(workspace, "entryGroupControl");
+                    lowerRow = new[] { "participantGroupControl", "rankingGroupControl" }.Select(x => MainFormCompetitionTests.Get<Control>(workspace, x)).ToList();
                     history = MainFormCompetitionTests.Get<ComboBox>(workspace, "cmbHistory").Items.Cast<object>().Select(x => x.ToString()).ToList();
                     return false;
                 });
                 Assert.Contains(nameof(MainForm), opened);
                 Assert.Equal(5, panels);
+                // The window is narrower than 1500 px: BW-04 and BW-05 keep a row below BW-03.
+                Assert.All(lowerRow, x => Assert.True(x.Top >= entry.Bottom && x.Height >= 100, x.Text + " " + x.Bounds));
                 Assert.Contains("06.03.2027 - Herbstturnier", history);
             }
             finally
