@@ -695,6 +695,7 @@ namespace ZenneRia
                 // Status is recomputed instead of taken from the editor. A closed status was
                 // already rejected above.
                 competition.Status = IsCompetitionComplete(competition) ? "In Bearbeitung" : "Entwurf";
+                competition.Revision = Math.Max(1, before.Revision) + 1;
                 BW0300KrhCore.ValidateCasebook(competition);
             }
 
