@@ -37,6 +37,7 @@ namespace ZenneRia
             current.ShotsPerSeries = 3;
             current.MaxPerShot = 10;
             ApplyProfileSnapshot(null, "", "Eigene Disziplin");
+            current.ProfileSummary = "";
             selectedParticipantId = null;
             LoadCurrentToControls();
             hasUnsavedChanges = false;

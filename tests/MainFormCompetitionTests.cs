@@ -172,6 +172,10 @@ namespace ZenneRia.Tests
                 Assert.Equal(new[] { "2", "3" }, ranking.Take(2).Select(x => x.StartNumber).OrderBy(x => x));
                 Assert.Contains(BW0300UiText.T("tie"), ranking[0].Decision);
                 Assert.DoesNotContain(BW0300UiText.T("tie"), ranking[2].Decision);
+
+                // The next new competition starts without this discipline's profile summary.
+                Call(form, "NewCompetition", false);
+                Assert.Equal("", Get<CompetitionRecord>(form, "current").ProfileSummary);
             }
         }
 
