@@ -294,7 +294,7 @@ namespace ZenneRia
                 {
                     state.ExplicitWNumber = match.Groups[1].Value;
                     state.OriginalTail = match.Groups[2].Value;
-                    state.NumberlessText = StripLegacyNumbers(current);
+                    state.NumberlessText = StripAllNumbers(current);
                 }
                 return;
             }
