@@ -258,9 +258,9 @@ internal static partial class W6100MultiUser {
             if (protectedKey.Length > 32768) throw new InvalidDataException("Browser-Zertifikatsdatei ist ungültig.");
             var raw = ProtectedData.Unprotect(protectedKey, entropy, DataProtectionScope.CurrentUser);
             try {
-                // EphemeralKeySet keeps the private key out of the machine's key store, and the
+                // UserKeySet keeps the private key out of the machine's key store, and the
                 // decrypted PFX is wiped afterwards.
-                browserCertificate = new X509Certificate2(raw, "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
+                browserCertificate = new X509Certificate2(raw, "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.UserKeySet);
                 if (!browserCertificate.HasPrivateKey || browserCertificate.NotAfter.ToUniversalTime() <= DateTime.UtcNow) throw new InvalidDataException("Browser-Zertifikat ist abgelaufen oder unvollständig.");
             } finally { Array.Clear(raw, 0, raw.Length); }
         } else {
@@ -282,7 +282,7 @@ internal static partial class W6100MultiUser {
                         var protectedKey = ProtectedData.Protect(raw, entropy, DataProtectionScope.CurrentUser);
                         // File.Move throws if the key file already exists.
                         string tempKey = keyFile + ".new"; File.WriteAllBytes(tempKey, protectedKey); File.Move(tempKey, keyFile);
-                        browserCertificate = new X509Certificate2(raw, "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
+                        browserCertificate = new X509Certificate2(raw, "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.UserKeySet);
                     } finally { Array.Clear(raw, 0, raw.Length); }
                 }
             }
