@@ -245,6 +245,8 @@ namespace ZenneRia.Tests
                 WithDialog(() => MainFormCompetitionTests.Call(workspace, "DeleteK2DemoData"), yes);
                 Assert.Same(open, MainFormCompetitionTests.Get<CompetitionRecord>(workspace, "current"));
                 Assert.True(MainFormCompetitionTests.Get<bool>(workspace, "hasUnsavedChanges"));
+                // The dashboard would show the two maintenance notices; later tests must not get them.
+                W6100MultiUser.TakeNotifications();
             }
         }
 
