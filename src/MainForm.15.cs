@@ -35,7 +35,7 @@ namespace ZenneRia
                 using (Image HostLogo = GetClubDirectoryLogo(current == null ? "" : current.HostClub))
                 using (Image GuestLogo = GetClubDirectoryLogo(current == null ? "" : (current.GuestClubs == null ? current.GuestClub : current.GuestClubs.FirstOrDefault())))
                 {
-                    // W2029: Links gehört zu Ausrichter und rechts zum Gastverein.
+                    // Links gehört zu Ausrichter und rechts zum Gastverein.
                     // Es wird nie ausschließlich das Logo des letzten Gastvereins gedruckt.
                     float logoTop = top;
                     // Each logo is 76 wide. Host at Right-164 and guest at Right-82 leave a

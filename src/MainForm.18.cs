@@ -141,7 +141,7 @@ namespace ZenneRia
             List<CertificateTextRule> placementTextRules = data.Settings.CertificateTextRules.Select(x => new CertificateTextRule { FromPlace = x.FromPlace, ToPlace = x.ToPlace, Text = x.Text }).ToList();
 
             // 2. Buttonzeile
-            // v23.09: Zweiter fester Button-Bereich direkt unter der Bereichszeile.
+            // Zweiter fester Button-Bereich direkt unter der Bereichszeile.
             W10StationaryFlowLayoutPanel compactRow = new W10StationaryFlowLayoutPanel(5) { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, AutoScroll = false, Padding = new Padding(0, 1, 0, 0) };
             Button btnFirstThree = MakeButton("Platz 1–3", null, false);
             Button btnWinnerOnly = MakeButton("Nur Sieger", null, false);
@@ -315,7 +315,7 @@ namespace ZenneRia
                 // Beim Dokumenttyp die gesicherte Textvorlage anzeigen.
                 tbBody.Text = GetSavedCertificateBodyText(selectedType);
 
-                // v5.8.6: Mit dem Dokumenttyp kann sich auch die Platzierungsauswahl ändern.
+                // Mit dem Dokumenttyp kann sich auch die Platzierungsauswahl ändern.
                 // Teilnahmebescheinigungen sind damit immer standardmäßig für alle in der Rangliste erfassten Schützen ausgewählt.
                 if (string.Equals(selectedType, "Teilnahmebescheinigung", StringComparison.OrdinalIgnoreCase))
                 {
@@ -441,7 +441,7 @@ namespace ZenneRia
             responsiveRow.Controls.Add(btnPreview);
             responsiveRow.Controls.Add(btnSaveTexts);
             responsiveRow.Controls.Add(btnDefaults);
-            // v5.8.6: Zurück zum Moduswahl-Fenster immer ganz rechts, gut erreichbar für die 1-Personen-Bedienung.
+            // Zurück zum Moduswahl-Fenster immer ganz rechts, gut erreichbar für die 1-Personen-Bedienung.
             responsiveRow.SetFlowBreak(btnDefaults, true);
             responsiveRow.Controls.Add(btnBack);
             p.Controls.Add(responsiveRow, 0, 4);

@@ -244,7 +244,7 @@ namespace ZenneRia
             if (shouldPause == w1101InputsPaused) return;
             if (shouldPause)
             {
-                // W11.0-23: remember the previous enabled state instead of
+                // Remember the previous enabled state instead of
                 // blindly re-enabling controls that were disabled before.
                 w1101PausedControls.Clear();
                 // Distinct matters here. If a control sat in both lists, the second pass would

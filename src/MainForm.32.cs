@@ -1,4 +1,3 @@
-// BW 7.10.2000
 // Quelldatei: MainForm.cs
 using System;
 using System.Collections.Generic;

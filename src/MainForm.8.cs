@@ -39,7 +39,7 @@ namespace ZenneRia
             bool structureChanged = force || !lastResponsivePortraitOrNarrow.HasValue || lastResponsivePortraitOrNarrow.Value != portraitOrNarrow || mainLayout.Controls.Count != 5;
             applyingResponsiveLayout = true;
             W400ThemeManager.SuspendDrawing(mainLayout);
-            // V2113: exactly one geometry pass.
+            // Exactly one geometry pass.
             mainLayout.SuspendLayout();
             try
             {

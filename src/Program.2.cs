@@ -495,7 +495,7 @@ namespace ZenneRia
             W1805GoTo(rankingGroupControl, "3.3 Vorläufige Rangliste - BW-05");
         }
 
-        // v14.0.13: drei thematische Funktionsgruppen; Inhalte bleiben unverändert.
+        // Drei thematische Funktionsgruppen; Inhalte bleiben unverändert.
         private Button W1805HubButton(string text, EventHandler click, bool primary)
         {
             // Fills its layout cell. The minimum size keeps hub buttons large when the dialog is
