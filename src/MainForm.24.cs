@@ -43,10 +43,10 @@ namespace ZenneRia
                 var udp = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners();
                 // A busy port is read as this instance's own listener only when it runs as server.
                 // Otherwise another program holds it.
-                bool tcpBusy = listeners.Any(x => x.Port == 52200);
-                bool udpBusy = udp.Any(x => x.Port == 52201);
-                sb.AppendLine("TCP " + 52200 + ": " + (tcpBusy ? (W6100MultiUser.IsServer ? W6400Text.T("ServerListening") : W6400Text.T("AlreadyInUse")) : W6400Text.T("LocallyFree")));
-                sb.AppendLine("UDP " + 52201 + ": " + (udpBusy ? (W6100MultiUser.IsServer ? W6400Text.T("SearchListening") : W6400Text.T("AlreadyInUse")) : W6400Text.T("LocallyFree")));
+                bool tcpBusy = listeners.Any(x => x.Port == W6100MultiUser.TcpPort);
+                bool udpBusy = udp.Any(x => x.Port == W6100MultiUser.DiscoveryPort);
+                sb.AppendLine("TCP " + W6100MultiUser.TcpPort + ": " + (tcpBusy ? (W6100MultiUser.IsServer ? W6400Text.T("ServerListening") : W6400Text.T("AlreadyInUse")) : W6400Text.T("LocallyFree")));
+                sb.AppendLine("UDP " + W6100MultiUser.DiscoveryPort + ": " + (udpBusy ? (W6100MultiUser.IsServer ? W6400Text.T("SearchListening") : W6400Text.T("AlreadyInUse")) : W6400Text.T("LocallyFree")));
             } catch (Exception ex) {
                 sb.AppendLine(W6400Text.T("PortCheckFailed") + ": " + ex.Message);
             }
