@@ -117,7 +117,7 @@ namespace ZenneRia
                     data.Settings.CertificatePlacementStyle = cmbPlacementStyle.Text;
                     // Version is set before Normalize so normalization runs against the current
                     // schema.
-                    data.Settings.SchemaVersion = 9;
+                    data.Settings.SchemaVersion = StandSettings.CurrentSchemaVersion;
                     data.Settings.Normalize();
                     // Reapplied after Normalize so a fixed host is what ends up stored, whatever
                     // Normalize does to the field.
