@@ -99,8 +99,7 @@ namespace ZenneRia
             {
                 // The language is fixed once when the dialog opens. The document paths and the
                 // folder button both use this value.
-                string languageCode = NormalizeDocumentLanguage(W500Localization.CurrentDocumentSuffix);
-                string selectedLanguage = languageCode;
+                string selectedLanguage = NormalizeDocumentLanguage(W500Localization.CurrentDocumentSuffix);
                 int shortPages;
                 int standardPages;
                 int completePages;
