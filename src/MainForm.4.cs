@@ -380,11 +380,11 @@ namespace ZenneRia
                 TextBox detail = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, Tag = "NO_LOCALIZE" };
                 FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = true, Tag = "NO_LOCALIZE" };
                 Button close = W1101UiSettings.NewButton("Close");
-                Button returnToM = W1101UiSettings.NewButton("ReturnToM");
+                Button returnToBm = W1101UiSettings.NewButton("ReturnToM");
                 Button edit = W1101UiSettings.NewButton("EditEvent");
                 Button printButton = W1101UiSettings.NewButton("PrintPdf");
                 Button exportButton = W1101UiSettings.NewButton("ExportCsv");
-                buttons.Controls.AddRange(new Control[] { close, returnToM, edit, printButton, exportButton });
+                buttons.Controls.AddRange(new Control[] { close, returnToBm, edit, printButton, exportButton });
 
                 root.Controls.Add(hint, 0, 0);
                 root.Controls.Add(row1, 0, 1);
@@ -473,7 +473,7 @@ namespace ZenneRia
                     MobileSessionRecord selected = grid.SelectedRows.Count == 0 ? null : grid.SelectedRows[0].Tag as MobileSessionRecord;
                     detail.Text = selected == null ? "" : BuildSmxMobileDetails(selected);
                 };
-                returnToM.Click += delegate
+                returnToBm.Click += delegate
                 {
                     List<MobileSessionRecord> selected = grid.SelectedRows.Cast<DataGridViewRow>().Select(delegate(DataGridViewRow x) { return x.Tag as MobileSessionRecord; }).Where(delegate(MobileSessionRecord x) { return x != null; }).ToList();
                     if (selected.Count == 0)
