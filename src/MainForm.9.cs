@@ -138,7 +138,7 @@ namespace ZenneRia
             // 440 and the result clamped to 150..285. A client width of 812 gives 248, 300 gives
             // 150, and 1000 gives 285. The popup is repositioned because the value column has
             // moved.
-            t.Resize += delegate { int viewW=Math.Max(440,t.ClientSize.Width-12); int dpiW=Math.Max(150,Math.Min(285,(int)(viewW*.31))); t.ColumnStyles[0].Width=dpiW; PositionProfileDetailOverlay(); };
+            t.Resize += delegate { int availableWidth=Math.Max(440,t.ClientSize.Width-12); int labelWidth=Math.Max(150,Math.Min(285,(int)(availableWidth*.31))); t.ColumnStyles[0].Width=labelWidth; PositionProfileDetailOverlay(); };
             shell.Controls.Add(t,0,0);
             // Controls go in by row index, so federation lands in row 2 even though it is added
             // first.
