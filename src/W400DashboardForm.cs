@@ -177,7 +177,7 @@ namespace ZenneRia
 
         private void InitializeDashboard()
         {
-            // W-5.3.3.0: no culture-dependent native .NET strings inside the fixed BW start-page title.
+            // No culture-dependent native .NET strings inside the fixed BW start-page title.
             Text = W500Localization.ProgramText("Bogensport-Manager Wettkampf - ") + W400Edition.VersionText;
             StartPosition = FormStartPosition.CenterScreen;
             WindowState = FormWindowState.Maximized;
@@ -238,7 +238,7 @@ namespace ZenneRia
 
             header.Controls.Add(titleLabel);
 
-            // W-5.6.0.0: Der linke Kreis steht auf der Startseite straff zwischen dem
+            // Der linke Kreis steht auf der Startseite straff zwischen dem
             // äußeren Seitenrand und dem mittleren Titelbereich. Das Logo bleibt quadratisch;
             // die Titelbreite richtet sich ausschließlich nach diesem freien Platz.
             leftLogoBox = CreateLeftLogo();
@@ -326,7 +326,7 @@ namespace ZenneRia
             tileGrid = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(8, 8, 8, 0), Margin = new Padding(0), GrowStyle = TableLayoutPanelGrowStyle.FixedSize };
             root.Controls.Add(tileGrid, 0, 1);
 
-            // W-5.6.0.0: Die Copyright-Leiste folgt demselben Gestaltungsprinzip
+            // Die Copyright-Leiste folgt demselben Gestaltungsprinzip
             // und ihre Mitte bleibt gegenüber der Dashboard-Mitte ausgerichtet.
             footerGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = new Padding(0), Padding = new Padding(8, 0, 8, 8) };
             footerGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
@@ -1408,7 +1408,7 @@ namespace ZenneRia
 
             if (exitButton != null)
             {
-                // W-10.3.0.0: Die Exit-Caption nutzt die Ausgangsreferenz der
+                // Die Exit-Caption nutzt die Ausgangsreferenz der
                 // drei festen Headerschaltflächen und bleibt zweizeilig.
                 exitButton.Font = themeButton.Font;
                 // The exit column is at least 180 px, or the caption width plus 56 px.
@@ -1418,7 +1418,7 @@ namespace ZenneRia
                     TextRenderer.MeasureText(BW1131DashboardText.Exit, exitButton.Font).Width + 56);
             }
 
-            // W-10.3.0.0: Die beiden festen Headerzeilen haben auf allen
+            // Die beiden festen Headerzeilen haben auf allen
             // Bildschirmen dieselbe Ausgangsreferenz; lange Texte dürfen diese
             // Referenz in der Höhe belegen, ohne die linke oder rechte Breite zu bestimmen.
             int selectorRow = buttonArea / 4;
@@ -1542,7 +1542,7 @@ namespace ZenneRia
         private void FitHeaderSelectorsTogether(int selectorWidth, int availableHeight)
         {
             Button[] group = new[] { themeButton, languageButton, layoutButton, networkButton };
-            // W-7.3.0.0: Only this four-button header group is reduced.
+            // Only this four-button header group is reduced.
             Single groupSize = 12F;
             foreach (Button selector in group)
             {
@@ -1837,7 +1837,7 @@ namespace ZenneRia
             primaryLabels.Add(title);
             secondaryLabels.Add(desc);
             host.Controls.Add(border, column, row);
-            // W-7.0.0.0: klickbare Startseiten-Kachel in die lückenlose Navigationsführung aufnehmen.
+            // Klickbare Startseiten-Kachel in die lückenlose Navigationsführung aufnehmen.
             W1101UiSettings.RegisterNavigation(border,
                 entry.Target == "communications" ? "invitations" : entry.Target);
         }
@@ -2252,7 +2252,7 @@ namespace ZenneRia
         private AppData LoadSharedData(out bool normalizationChanged)
         {
             var data = W6100MultiUser.LoadAuthoritativeData();
-            // W7.8.0.0: Ein Arbeitsplatz darf denselben unveränderten freigegebenen
+            // Ein Arbeitsplatz darf denselben unveränderten freigegebenen
             // Snapshot nicht nach Neustart oder Oberflächenwechsel erneut vollständig
             // prüfen. Die erneute Prüfung startet ausschließlich bei neuer Serverversion
             // oder nach einer lokal erkannten Datenänderung.
@@ -2470,7 +2470,7 @@ namespace ZenneRia
             footerLabel.Font = new Font("Segoe UI", 12.6F, FontStyle.Bold);
             W400ThemeManager.ApplyNow(this);
             W1814UniformFrames.Apply(this, Lighten(theme.Accent, 16));
-            // W-5.7.2.0: the design runtime/theme may have changed caption fonts
+            // The design runtime/theme may have changed caption fonts
             // above. Continue the document-order numbers only after that pass.
             W5210ControlNumbering.Apply(this);
             tileGrid.Invalidate(true);
@@ -2694,7 +2694,7 @@ namespace ZenneRia
 
         private static void ConfigureW1130Network(IWin32Window owner)
         {
-            // W-5.6.0.0: only the installed network enabler creates a network firewall rule. The
+            // Only the installed network enabler creates a network firewall rule. The
             // administrator rights are requested solely for that separate rule change.
             try
             {

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 namespace ZenneRia
 {
     /// <summary>
-    /// MILELOR 2.0.0.0: W5-2.1.1-Optik dauerhaft in jedes sichtbare Steuerelement einhaengen,
+    /// Die Optik des aktuellen Themas dauerhaft in jedes sichtbare Steuerelement einhaengen,
     /// inkl. nachtraeglich erzeugter Editoren/Dialoge.
     /// </summary>
     internal static class W5223QualityHardening

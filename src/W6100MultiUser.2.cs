@@ -90,7 +90,7 @@ namespace ZenneRia
                     message = "Arbeitsplatz-Code fehlt. Bitte den 16-stelligen Code vom Server eingeben.";
                     return false;
                 }
-                // C-03: Rolle und Codeschutz zuerst speichern.  Erst danach darf BW
+                // Rolle und Codeschutz zuerst speichern.  Erst danach darf BW
                 // mit dem Verbindungsaufbau beginnen.
                 var oldRole = configuredRole;
                 var oldActive = activeRole;
