@@ -735,7 +735,7 @@ namespace ZenneRia
                     byte[] key;
                     string serverId;
                     lock (gate) { key = GetServerProtocolKey(); serverId = ComputeServerId(key); }
-                    string body = "BW-MEHRPLATZ-5|" + ProductVersion + "|" + ComputerName + "|" + TcpPort + "|" + serverId;
+                    string body = ProtocolVersion + "|" + ProductVersion + "|" + ComputerName + "|" + TcpPort + "|" + serverId;
                     string message = body + "|" + SignText(body, key);
                     byte[] response = Encoding.UTF8.GetBytes(message);
                     listener.Send(response, response.Length, remote);

@@ -386,7 +386,7 @@ namespace ZenneRia
                     foreach (IPAddress broadcast in GetBroadcastAddresses())
                     {
                         // A send that fails on one broadcast address does not stop the others.
-                        try { udp.Send(raw, raw.Length, new IPEndPoint(broadcast, 52201)); } catch { }
+                        try { udp.Send(raw, raw.Length, new IPEndPoint(broadcast, DiscoveryPort)); } catch { }
                     }
                     // Replies are collected for about 1 s. A 900 ms receive timeout raises
                     // SocketException and ends the loop early.

@@ -175,7 +175,7 @@ internal static partial class W6100MultiUser {
     /// <summary>
     /// Loopback names are left out because other machines cannot reach them.
     /// </summary>
-    internal static string[] BrowserAddresses { get { lock (gate) return browserHosts.Where(x => x != "localhost" && x != "127.0.0.1").OrderBy(x => x, StringComparer.OrdinalIgnoreCase).Select(x => "https://" + x + ":" + 52201.ToString() + "/").ToArray(); } }
+    internal static string[] BrowserAddresses { get { lock (gate) return browserHosts.Where(x => x != "localhost" && x != "127.0.0.1").OrderBy(x => x, StringComparer.OrdinalIgnoreCase).Select(x => "https://" + x + ":" + BrowserPort.ToString() + "/").ToArray(); } }
     /// <summary>
     /// Returns true if already running. Errors become status text instead of being thrown.
     /// </summary>
@@ -231,13 +231,13 @@ internal static partial class W6100MultiUser {
         }
         EnsureBrowserCertificateLocked();
         // Listens on every interface. Non-private peers are turned away at accept.
-        var listener = new TcpListener(IPAddress.Any, 52201);
+        var listener = new TcpListener(IPAddress.Any, BrowserPort);
         listener.Start(16);
         browserListener = listener;
         // Locals pin the listener and certificate this thread was started with.
         var certificate = browserCertificate;
         new Thread(() => BrowserAcceptLoop(listener, certificate, epoch)) { IsBackground = true, Name = "BW1130-HTTPS" }.Start();
-        browserStatus = "HTTPS-Browserzugang aktiv · Port " + 52201.ToString();
+        browserStatus = "HTTPS-Browserzugang aktiv · Port " + BrowserPort.ToString();
     }
     private static void StopBrowserServerLocked() {
         try { if (browserListener != null) browserListener.Stop(); } catch { }

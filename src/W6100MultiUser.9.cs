@@ -543,7 +543,7 @@ namespace ZenneRia
         {
             if (host == null || host.Length > 260)
                 return false;
-            string portSuffix = ":" + 52201;
+            string portSuffix = ":" + BrowserPort;
             if (!host.EndsWith(portSuffix, StringComparison.Ordinal))
                 return false;
             lock (gate)
