@@ -13,7 +13,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using WorldArcheryInterop;
 
 namespace ZenneRia
 {

@@ -1,4 +1,0 @@
-// W6100MultiUser.5.cs imports this namespace; nothing in it is used.
-namespace WorldArcheryInterop
-{
-}
