@@ -242,7 +242,7 @@ namespace ZenneRia
                         return NewResponse(false, "Zu viele gleichzeitige Datensatzsperren.");
                     // Four locks per session matches the most records one SAVE_RESULTS batch may
                     // carry.
-                    if (recordLocks.Values.Count(x => x.SessionId == session.SessionId) >= 4
+                    if (recordLocks.Values.Count(x => x.SessionId == session.SessionId) >= MaximumLocksPerSession
                         && !recordLocks.ContainsKey(request.LockKey))
                         return NewResponse(false, "Dieser Arbeitsplatz hält bereits die maximal zulässige Anzahl von Datensatzsperren.");
                     bool locked = AcquireLock(request.LockKey, session.SessionId, session.ComputerName, out message);
@@ -419,7 +419,7 @@ namespace ZenneRia
             if (authoritative == null || batch == null || batch.Updates == null) throw new InvalidDataException("Ungültiges Ergebnisdatenpaket.");
             // A batch must hold one to four records. Any error throws and rejects the whole batch,
             // because the caller discards the copy.
-            if (batch.Updates.Count < 1 || batch.Updates.Count > 4) throw new InvalidDataException("Pro Speichervorgang sind ein bis vier Ergebnisdatensätze zulässig.");
+            if (batch.Updates.Count < 1 || batch.Updates.Count > MaximumResultUpdates) throw new InvalidDataException("Pro Speichervorgang sind ein bis vier Ergebnisdatensätze zulässig.");
             HashSet<string> targetKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int changed = 0;
             foreach (W6100ResultUpdate update in batch.Updates)

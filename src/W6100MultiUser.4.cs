@@ -26,7 +26,7 @@ namespace ZenneRia
             // most four updates go into one batch, and which four depends on dictionary
             // enumeration order.
             lock (gate) snapshot = new Dictionary<string, int>(clientHeldLockRevisions, StringComparer.OrdinalIgnoreCase);
-            foreach (KeyValuePair<string, int> pair in snapshot.Take(4))
+            foreach (KeyValuePair<string, int> pair in snapshot.Take(MaximumResultUpdates))
             {
                 string competitionId;
                 string participantId;
@@ -106,7 +106,7 @@ namespace ZenneRia
             if (value == null) throw new InvalidDataException("Der MILELOR-Datenstand ist leer.");
             // The serialize/deserialize round trip produces an independent copy. Data whose
             // serialized form exceeds 8 MiB (8388608 bytes) is refused instead of copied.
-            using (MemoryStream ms = new MemoryStream()) { dataSerializer.Serialize(ms, value); if (ms.Length > 8388608L) throw new InvalidDataException("MILELOR-Datenbestand ist größer als 8 MiB."); ms.Position = 0; return (AppData)dataSerializer.Deserialize(ms); }
+            using (MemoryStream ms = new MemoryStream()) { dataSerializer.Serialize(ms, value); if (ms.Length > MaximumDataBytes) throw new InvalidDataException("MILELOR-Datenbestand ist größer als 8 MiB."); ms.Position = 0; return (AppData)dataSerializer.Deserialize(ms); }
         }
 
         private static void EnsureServerDataLoaded()
@@ -498,7 +498,7 @@ namespace ZenneRia
                 }
                 // Each address may hold at most 6 open connections. Every successful entry must be
                 // paired with ExitConnection.
-                if (information.ActiveConnections >= 6) return false;
+                if (information.ActiveConnections >= MaximumConnectionsPerAddress) return false;
                 information.ActiveConnections++;
                 information.LastSeenUtc = now;
                 return true;

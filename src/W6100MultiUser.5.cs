@@ -295,7 +295,7 @@ namespace ZenneRia
         {
             if (!W1703EditionConfig.RequiresClientRole) { message = "Ein Arbeitsplatz-Code wird ausschließlich auf BW2 eingelesen."; return false; }
             string normalized = NormalizePairingCode(code);
-            if (normalized.Length != 16 || normalized.Any(c => PairingAlphabet.IndexOf(c) < 0)) { message = "Der Arbeitsplatz-Code muss aus genau 16 zulässigen Buchstaben/Ziffern bestehen."; return false; }
+            if (normalized.Length != PairingCodeLength || normalized.Any(c => PairingAlphabet.IndexOf(c) < 0)) { message = "Der Arbeitsplatz-Code muss aus genau 16 zulässigen Buchstaben/Ziffern bestehen."; return false; }
             try
             {
                 if (String.IsNullOrWhiteSpace(clientPairingFile)) throw new InvalidOperationException("MILELOR-Datenordner ist noch nicht initialisiert.");
@@ -352,7 +352,7 @@ namespace ZenneRia
                 {
                     throw new InvalidDataException("Der geschützte Server-Paarungscode ist beschädigt oder gehört nicht zu diesem Windows-Benutzer. Er wird nicht unbemerkt ersetzt.", ex);
                 }
-                if (generated.Length != 16 || generated.Any(c => PairingAlphabet.IndexOf(c) < 0))
+                if (generated.Length != PairingCodeLength || generated.Any(c => PairingAlphabet.IndexOf(c) < 0))
                     throw new InvalidDataException("Der geschützte Server-Paarungscode ist ungültig. Er wird nicht unbemerkt ersetzt.");
             }
             else
@@ -383,7 +383,7 @@ namespace ZenneRia
                     return;
                 }
                 string normalized = NormalizePairingCode(ReadProtectedPairingFile(clientPairingFile, "ARBEITSPLATZ"));
-                if (normalized.Length != 16 || normalized.Any(c => PairingAlphabet.IndexOf(c) < 0)) throw new InvalidDataException("Der gespeicherte Arbeitsplatz-Code ist ungültig.");
+                if (normalized.Length != PairingCodeLength || normalized.Any(c => PairingAlphabet.IndexOf(c) < 0)) throw new InvalidDataException("Der gespeicherte Arbeitsplatz-Code ist ungültig.");
                 clientProtocolKey = DeriveProtocolKey(normalized);
             }
             catch
@@ -410,7 +410,7 @@ namespace ZenneRia
         static string FormatPairingCode(string code)
         {
             string normalized = NormalizePairingCode(code);
-            if (normalized.Length != 16) return normalized;
+            if (normalized.Length != PairingCodeLength) return normalized;
             // "ABCDEFGHJKLMNPQR" becomes "ABCD-EFGH-JKLM-NPQR". Normalization strips the dashes
             // again. A code of any other length is returned unformatted.
             return String.Join("-", Enumerable.Range(0, 4).Select(i => normalized.Substring(i * 4, 4)).ToArray());
@@ -418,8 +418,8 @@ namespace ZenneRia
 
         static string GeneratePairingCode()
         {
-            byte[] random = RandomBytes(16);
-            char[] chars = new char[16];
+            byte[] random = RandomBytes(PairingCodeLength);
+            char[] chars = new char[PairingCodeLength];
             // "& 31" yields indices 0..31, so PairingAlphabet needs at least 32 characters. With
             // 32, each character carries 5 bits, giving 80 bits over 16 characters.
             for (int i = 0; i < chars.Length; i++) chars[i] = PairingAlphabet[random[i] & 31];

@@ -462,7 +462,7 @@ namespace ZenneRia {
 				if (!TryReadFileBytesOnce(serverPairingFile, BrowserBodyLimit, out encoded)) return false;
 				byte[] plain = ProtectedData.Unprotect(encoded, PairingEntropy("SERVER"), DataProtectionScope.CurrentUser);
 				string stored = NormalizePairingCode(new UTF8Encoding(false, true).GetString(plain));
-				if (stored.Length != 16 || stored.Any(c => PairingAlphabet.IndexOf(c) < 0)) return false;
+				if (stored.Length != PairingCodeLength || stored.Any(c => PairingAlphabet.IndexOf(c) < 0)) return false;
 				pairingHash = Sha256Hex(encoded);
 				return true;
 			} catch { pairingHash = ""; return false; }

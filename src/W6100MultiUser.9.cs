@@ -31,7 +31,7 @@ namespace ZenneRia
         private static readonly XmlSerializer wireSerializer = new XmlSerializer(typeof(W6100WireMessage));
         private static readonly XmlSerializer dataSerializer = new XmlSerializer(typeof(AppData));
         private static readonly XmlSerializer resultSerializer = new XmlSerializer(typeof(W6100ResultUpdateBatch));
-        private static readonly SemaphoreSlim connectionSlots = new SemaphoreSlim(16, 16);
+        private static readonly SemaphoreSlim connectionSlots = new SemaphoreSlim(MaximumConcurrentConnections, MaximumConcurrentConnections);
         /// <summary>
         /// Session ids match regardless of case, unlike the browser token map below.
         /// </summary>
@@ -287,7 +287,7 @@ namespace ZenneRia
             // The code must be 16 characters after normalization, the browser id exactly 32 hex
             // digits, and the name 1 to 50 characters. Missing or non-string fields arrive as ""
             // and fail here.
-            if (code.Length != 16 || browserId.Length != 32
+            if (code.Length != PairingCodeLength || browserId.Length != 32
                 || browserId.Any(delegate(char c) { return !Uri.IsHexDigit(c); })
                 || name.Length < 1 || name.Length > 50)
                 return BrowserJson(400, false, "Arbeitsplatzname, Browserkennung oder Arbeitsplatz-Code ist ungültig.");
