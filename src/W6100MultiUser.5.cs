@@ -263,7 +263,7 @@ namespace ZenneRia
         {
             if (key == null || key.Length != 32) throw new InvalidOperationException("MILELOR-Netzwerkschlüssel fehlt.");
             using (HMACSHA256 hmac = new HMACSHA256(key))
-                return hmac.ComputeHash(Encoding.UTF8.GetBytes("ZenneRia|Mehrplatz|Generation3|" + ProtocolVersion + "|" + purpose));
+                return hmac.ComputeHash(Encoding.UTF8.GetBytes(ProtocolContext + "|" + ProtocolVersion + "|" + purpose));
         }
 
         static string SignText(string value, byte[] key)
@@ -434,7 +434,7 @@ namespace ZenneRia
         {
             byte[] salt;
             using (SHA256 sha = SHA256.Create())
-                salt = sha.ComputeHash(Encoding.UTF8.GetBytes("ZenneRia|Mehrplatz|Generation3|" + ProtocolVersion + "|PAARUNG"));
+                salt = sha.ComputeHash(Encoding.UTF8.GetBytes(ProtocolContext + "|" + ProtocolVersion + "|PAARUNG"));
             using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(NormalizePairingCode(code), salt, 100000))
                 return pbkdf2.GetBytes(32);
         }
@@ -495,7 +495,7 @@ namespace ZenneRia
 
         static byte[] PairingEntropy(string purpose)
         {
-            using (SHA256 sha = SHA256.Create()) return sha.ComputeHash(Encoding.UTF8.GetBytes("ZenneRia|Mehrplatz|Generation3|" + ProtocolVersion + "|DPAPI|" + purpose));
+            using (SHA256 sha = SHA256.Create()) return sha.ComputeHash(Encoding.UTF8.GetBytes(ProtocolContext + "|" + ProtocolVersion + "|DPAPI|" + purpose));
         }
 
         /// <summary>

@@ -555,7 +555,7 @@ namespace ZenneRia {
 		/// </summary>
 		private static string ComputeServerId(byte[] key) {
 			using (var mac = new HMACSHA256(key))
-				return BitConverter.ToString(mac.ComputeHash(Encoding.UTF8.GetBytes("ZenneRia|Mehrplatz|Generation3|MILELOR-MEHRPLATZ-5|SERVER-ID"))).Replace("-", "");
+				return BitConverter.ToString(mac.ComputeHash(Encoding.UTF8.GetBytes(ProtocolContext + "|MILELOR-MEHRPLATZ-5|SERVER-ID"))).Replace("-", "");
 		}
 
 		private static bool IsValidServerId(string value) {

@@ -461,7 +461,7 @@ namespace ZenneRia
             using (var digest = System.Security.Cryptography.SHA256.Create())
             {
                 return digest.ComputeHash(System.Text.Encoding.UTF8.GetBytes(
-                    "ZenneRia|Mehrplatz|Generation3|NETZWERK-EINSTELLUNGEN-1|"
+                    ProtocolContext + "|NETZWERK-EINSTELLUNGEN-1|"
                     + W1703EditionConfig.CompatibilityCustomerId + "|" + installationId));
             }
         }
@@ -624,7 +624,7 @@ namespace ZenneRia
             using (var digest = System.Security.Cryptography.SHA256.Create())
             {
                 return digest.ComputeHash(System.Text.Encoding.UTF8.GetBytes(
-                    "ZenneRia|Mehrplatz|Generation3|NETZWERK-HIGHWATER-1|"
+                    ProtocolContext + "|NETZWERK-HIGHWATER-1|"
                     + W1703EditionConfig.CompatibilityCustomerId + "|" + installationId));
             }
         }

@@ -250,7 +250,7 @@ internal static partial class W6100MultiUser {
         string dir = Path.GetDirectoryName(dataFile);
         string keyFile = Path.Combine(dir, "bw-browser-key.dat");
         browserCertificateFile = Path.Combine(dir, "MILELOR-Browser-Zertifikat.cer");
-        var entropy = Encoding.UTF8.GetBytes("ZenneRia|Mehrplatz|Generation3|HTTPS-1");
+        var entropy = Encoding.UTF8.GetBytes(ProtocolContext + "|HTTPS-1");
         if (File.Exists(keyFile)) {
             var protectedKey = File.ReadAllBytes(keyFile);
             // The size is capped before decryption. An expired or keyless stored certificate makes

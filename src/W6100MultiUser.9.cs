@@ -214,7 +214,7 @@ namespace ZenneRia
                     PruneBrowserSessionsLocked();
                     BrowserReply reply = BrowserJson(message.Success ? 200 : 409,
                         message.Success, message.Message);
-                    reply.Cookie = "BW1130Browser=; Path=/; Max-Age=0; Secure; HttpOnly; SameSite=Strict";
+                    reply.Cookie = BrowserCookieName + "=; Path=/; Max-Age=0; Secure; HttpOnly; SameSite=Strict";
                     return reply;
                 }
                 // Lock and unlock share one handler. Missing ids become "" in the lock key. The
@@ -345,7 +345,7 @@ namespace ZenneRia
                         csrf = csrf }, 200);
                 // There is no Max-Age or Expires, so the cookie lasts for the browser session.
                 // Server-side validity ends when the server session is pruned.
-                browserReply.Cookie = "BW1130Browser=" + sessionToken
+                browserReply.Cookie = BrowserCookieName + "=" + sessionToken
                     + "; Path=/; Secure; HttpOnly; SameSite=Strict";
                 return browserReply;
             }
@@ -400,7 +400,7 @@ namespace ZenneRia
             string cookie;
             if (!request.Headers.TryGetValue("Cookie", out cookie))
                 return false;
-            string prefix = "BW1130Browser=";
+            string prefix = BrowserCookieName + "=";
             // Exactly one BW1130Browser cookie is accepted. None, or two with any values, is
             // treated as not logged in.
             List<string> values = cookie.Split(';')
