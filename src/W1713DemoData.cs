@@ -108,7 +108,7 @@ namespace ZenneRia
                     OrganizationCode = "DEMO-BOGEN-" + (clubIndex + 1).ToString("00"),
                     Name = clubName,
                     ShortName = "DEMO " + (clubIndex + 1).ToString("00"),
-                    OrganizationType = "Verein / lokale Organisation",
+                    OrganizationType = W3DataTools.ClubType,
                     Federation = "DSB",
                     ParentId = federation == null ? "" : federation.Id,
                     Region = "Fantasieland",
