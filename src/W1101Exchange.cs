@@ -412,10 +412,10 @@ namespace ZenneRia {
         SmxJsonNode exportRecord = Object(); Set(exportRecord, "Id", String(item.Id)); Set(exportRecord, "TrainingId", String(item.Id)); Set(exportRecord, "ShooterId", String(shooter)); Set(exportRecord, "Revision", Number(item.Revision));
         // Writes the ASCII status spellings, with "unveraendert" when the revision still equals
         // the base.
-        bool w = IsWithdrawn(item.RecordStatus); Set(exportRecord, "RecordStatus", String(w ? "zurueckgezogen" : (item.Revision == item.BaseRevision ? "unveraendert" : "geaendert")));
+        bool withdrawn = IsWithdrawn(item.RecordStatus); Set(exportRecord, "RecordStatus", String(withdrawn ? "zurueckgezogen" : (item.Revision == item.BaseRevision ? "unveraendert" : "geaendert")));
         // Timestamps are written in UTC with milliseconds and a trailing Z.
         Set(exportRecord, "CreatedAt", String(item.CreatedAt.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture))); Set(exportRecord, "ModifiedAt", String(item.ModifiedAt.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture)));
-        if (w) { RequireTime(item.WithdrawnAt); Set(exportRecord, "WithdrawnAt", String(item.WithdrawnAt)); } Set(exportRecord, "SourceSystem", String("BW"));
+        if (withdrawn) { RequireTime(item.WithdrawnAt); Set(exportRecord, "WithdrawnAt", String(item.WithdrawnAt)); } Set(exportRecord, "SourceSystem", String("BW"));
         SmxJsonNode origin = Object(); Set(origin, "System", String(item.OriginSystem)); Set(origin, "RecordId", String(item.OriginRecordId)); Set(origin, "ShooterId", String(shooter)); Set(exportRecord, "Origin", origin);
         Set(exportRecord, "BaseRevision", Number(item.BaseRevision)); Set(exportRecord, "BaseChecksum", String(item.BaseChecksum)); Set(exportRecord, "ContentChecksum", String(checksum)); Set(exportRecord, "SessionSnapshot", snapshot);
         records.ArrayItems.Add(exportRecord);

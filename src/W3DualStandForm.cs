@@ -351,8 +351,8 @@ namespace ZenneRia
                 if(p.Total>wgMaximum){W500Localization.ShowMessage(this,"Das Gesamtergebnis überschreitet den für diesen Wettkampf gespeicherten offiziellen Maximalwert von "+wgMaximum.ToString("0.##",CultureInfo.CurrentCulture)+".");return;}
                 // The organization is linked by its name. If no organization matches, the id stays
                 // empty and the federation comes from the competition.
-                OrganizationRecord session=W3DataTools.FindByName(data,p.Club);
-                p.OrganizationIdSnapshot=session==null?"":session.Id;p.OrganizationNameSnapshot=p.Club;p.FederationSnapshot=session==null?c.Federation:session.Federation;
+                OrganizationRecord organization=W3DataTools.FindByName(data,p.Club);
+                p.OrganizationIdSnapshot=organization==null?"":organization.Id;p.OrganizationNameSnapshot=p.Club;p.FederationSnapshot=organization==null?c.Federation:organization.Federation;
                 // The member is matched by first and last name only, and the first match is used.
                 // Among that member's memberships in the same organization, matched by id or name,
                 // a primary one is preferred.
