@@ -1,6 +1,6 @@
 // Stand-in for CertificateRequest and SubjectAlternativeNameBuilder of System.Core (net472+).
 // Mono 6.8 has no such types at run time (its own CertificateRequest throws
-// PlatformNotSupportedException), so W6100MultiUser.8.cs gets these two in their place, with only
+// PlatformNotSupportedException), so W6100MultiUser.BrowserServer.cs gets these two in their place, with only
 // the members it calls. The certificate is built and signed by Mono.Security's
 // X509CertificateBuilder and handed back with its private key through a PKCS#12 container, so
 // it serves TLS through SslStream. Declared in the framework's namespace, so the declaration in
