@@ -1,4 +1,3 @@
-// Quelldatei: MainForm.cs
 using System;
 using System.Collections.Generic;
 using System.Linq;
