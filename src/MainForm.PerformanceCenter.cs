@@ -152,7 +152,9 @@ namespace ZenneRia
                 team.Click += delegate
                 { // A proposal is built only for one discipline and only from the selected period.
                     if (discipline.SelectedIndex <= 0) { W500Localization.ShowMessage("Für einen Mannschaftsvorschlag muss genau eine Disziplin gewählt werden. Unterschiedliche Disziplinen werden nicht vermischt."); return; }
-                    List<W1800PerformanceRow> rows = calculate(); int count = Math.Min((int)teamSize.Value, rows.Count); if (count < 1) { W500Localization.ShowMessage("Für den gewählten Zeitraum liegen keine geeigneten Leistungsdaten vor."); return; }
+                    // One score profile only (the one most shooters have, then the best average), so each shooter stands once and no averages of different shot counts are mixed.
+                    List<W1800PerformanceRow> all = calculate(); string chosenProfile = all.GroupBy(x => x.Discipline).OrderByDescending(x => x.Count()).Select(x => x.Key).FirstOrDefault();
+                    List<W1800PerformanceRow> rows = all.Where(x => x.Discipline == chosenProfile).ToList(); int count = Math.Min((int)teamSize.Value, rows.Count); if (count < 1) { W500Localization.ShowMessage("Für den gewählten Zeitraum liegen keine geeigneten Leistungsdaten vor."); return; }
                     List<W1800PerformanceRow> proposal = rows.Take(count).ToList();
                     StringBuilder report = new StringBuilder(); report.AppendLine(W500Localization.ProgramText("MANNSCHAFTSVORSCHLAG - MILELOR ") + "2.0.0.0"); report.AppendLine();
                     for (int i = 0; i < proposal.Count; i++) report.AppendLine((i + 1).ToString() + ". " + proposal[i].Shooter + " | " + proposal[i].Discipline + " | Ø " + proposal[i].CurrentAverage.ToString("0.##"));

@@ -214,6 +214,55 @@ namespace ZenneRia.Tests
         }
 
         [Fact]
+        public void TeamProposalTakesEachShooterOnceFromOneScoreProfile()
+        {
+            using (var form = SmxTestForms.NewForm())
+            {
+                AppData data = (AppData)typeof(MainForm).GetField("data", Any).GetValue(form);
+                string today = DateTime.Today.ToString("yyyy-MM-dd");
+                // Anna has sessions of 30 and of 20 shots in the same discipline; Bernd of 20.
+                MobileSessionRecord[] sessions =
+                {
+                    new MobileSessionRecord { MemberId = "A", SenderName = "Anna Bäcker", Date = today, DisciplineCode = "5.31", DisciplineName = "Armbrust national", ShotCount = 30, MaxScore = 180m, Total = 170m, RecordStatus = "aktiv" },
+                    new MobileSessionRecord { MemberId = "A", SenderName = "Anna Bäcker", Date = today, DisciplineCode = "5.31", DisciplineName = "Armbrust national", ShotCount = 20, MaxScore = 120m, Total = 110m, RecordStatus = "aktiv" },
+                    new MobileSessionRecord { MemberId = "B", SenderName = "Bernd Kunz", Date = today, DisciplineCode = "5.31", DisciplineName = "Armbrust national", ShotCount = 20, MaxScore = 120m, Total = 100m, RecordStatus = "aktiv" },
+                };
+                data.MobileSessions.AddRange(sessions);
+                string proposal = null;
+                var handled = new HashSet<Form>();
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                using (var timer = new Timer { Interval = 100 })
+                {
+                    // 3.4 Leistungszentrum: choose the discipline and press "Mannschaftsvorschlag";
+                    // the preview's text is kept and every window closed.
+                    timer.Tick += delegate
+                    {
+                        Form open = Application.OpenForms.Cast<Form>().LastOrDefault(x => x != form && x.Visible && x.Modal);
+                        if (open == null) return;
+                        List<Control> controls = MainFormCompetitionTests.All(open).ToList();
+                        ComboBox discipline = controls.OfType<ComboBox>().FirstOrDefault(x => x.Items.Contains("5.31 - Armbrust national"));
+                        if (proposal == null && discipline != null && watch.Elapsed < TimeSpan.FromSeconds(20))
+                        {
+                            if (!handled.Add(open)) return;
+                            discipline.SelectedItem = "5.31 - Armbrust national";
+                            open.BeginInvoke(new Action(controls.OfType<Button>().Single(x => x.Text == W1800Text.T("Mannschaftsvorschlag")).PerformClick));
+                            return;
+                        }
+                        if (discipline == null) proposal = controls.OfType<TextBox>().Select(x => x.Text).FirstOrDefault() ?? "";
+                        open.Close();
+                    };
+                    timer.Start();
+                    try { Call(form, "ShowW1800PerformanceCenter"); }
+                    finally { timer.Stop(); foreach (MobileSessionRecord session in sessions) data.MobileSessions.Remove(session); }
+                }
+                Assert.Contains("1. Anna Bäcker | 5.31 - Armbrust national | 20 Schuss", proposal);
+                Assert.Contains("2. Bernd Kunz | 5.31 - Armbrust national | 20 Schuss", proposal);
+                Assert.DoesNotContain("30 Schuss", proposal);
+                Assert.Contains("Erwarteter Mannschaftsdurchschnitt: 105", proposal);
+            }
+        }
+
+        [Fact]
         public void GridReportPdfHoldsAllPagesAndUmlauts()
         {
             List<string> lines = Enumerable.Range(1, 130).Select(i => "Schütze " + i + ": Jürgen Weiß (Größe)").ToList();
