@@ -61,7 +61,7 @@ namespace ZenneRia
                     {
                         if (!(row.Cells["Selected"].Value is bool selected && selected)) continue;
                         MemberRecord member = row.Tag as MemberRecord;
-                        entries.Add(new W1800StarterEntry { RecordId = Guid.NewGuid().ToString("N"), MemberId = member?.Id ?? "", FirstName = member?.FirstName ?? "", LastName = member?.LastName ?? "", Member
+                        entries.Add(new W1800StarterEntry { RecordId = Guid.NewGuid().ToString("N"), MemberId = member?.Id ?? "", ExternalMemberId = member?.ExternalId ?? "", FirstName = member?.FirstName ?? "", LastName = member?.LastName ?? "", Member
  = member == null ? "" : member.FullName, ClubName = AsText(row.Cells["Club"].Value), Discipline = AsText(row.Cells["Discipline"].Value), ClassName = AsText(row.Cells["Class"].Value), StartLabel = AsText(row.Cells["Start"].Value), Team = AsText(row.Cells["Team"].Value), Status = "neu" });
                     }
                     if (entries.Count == 0) { W500Localization.ShowMessage("Es wurde kein Schütze gemeldet."); return; }

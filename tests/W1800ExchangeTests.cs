@@ -109,7 +109,7 @@ namespace ZenneRia.Tests
 
             // ...and reports one member with 8.7 "Schützen melden".
             AppData guestData = new AppData();
-            guestData.Members.Add(new MemberRecord { FirstName = "Erika", LastName = "Müller", Club = "BSC Gast" });
+            guestData.Members.Add(new MemberRecord { FirstName = "Erika", LastName = "Müller", Club = "BSC Gast", ExternalId = "DSB-4711" });
             using (MainForm guest = FormFor(guestDir, guestData, MainFormCompetitionTests.NewForm()))
                 AnswerDialogs(() => Call(guest, "CreateW1800SubmissionPackage"), submissionFile);
             Assert.Equal(DateTime.MinValue, W1800Storage.LoadStarterPackage(submissionFile).Deadline);
@@ -124,7 +124,9 @@ namespace ZenneRia.Tests
             StartRegistration registration = hostData.StartRegistrations.Single();
             Assert.Equal(competition.Id, registration.CompetitionId);
             Assert.Equal("Start 1", registration.Sight);
-            Assert.Equal("Erika Müller", hostData.Members.Single(x => x.Id == registration.MemberId).FullName);
+            MemberRecord reported = hostData.Members.Single(x => x.Id == registration.MemberId);
+            Assert.Equal("Erika Müller", reported.FullName);
+            Assert.Equal("DSB-4711", reported.ExternalId);
         }
 
         [Fact]
