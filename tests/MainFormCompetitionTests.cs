@@ -44,7 +44,7 @@ namespace ZenneRia.Tests
         /// Answers every modal form other than the main form while an action runs: answer returns
         /// true when it handled the form, otherwise the form is closed. Gives up after 20 s.
         /// </summary>
-        private static List<string> WithDialogs(MainForm form, Action action, Func<Form, bool> answer)
+        internal static List<string> WithDialogs(MainForm form, Action action, Func<Form, bool> answer)
         {
             var seen = new List<string>();
             var watch = Stopwatch.StartNew();

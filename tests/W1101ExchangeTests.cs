@@ -230,31 +230,25 @@ namespace ZenneRia.Tests
                 data.MobileSessions.AddRange(sessions);
                 string proposal = null;
                 var handled = new HashSet<Form>();
-                var watch = System.Diagnostics.Stopwatch.StartNew();
-                using (var timer = new Timer { Interval = 100 })
+                // 3.4 Leistungszentrum: choose the discipline and press "Mannschaftsvorschlag";
+                // the preview's text is kept and every window closed.
+                try
                 {
-                    // 3.4 Leistungszentrum: choose the discipline and press "Mannschaftsvorschlag";
-                    // the preview's text is kept and every window closed.
-                    timer.Tick += delegate
+                    MainFormCompetitionTests.WithDialogs(form, () => Call(form, "ShowW1800PerformanceCenter"), open =>
                     {
-                        Form open = Application.OpenForms.Cast<Form>().LastOrDefault(x => x != form && x.Visible && x.Modal);
-                        if (open == null) return;
                         List<Control> controls = MainFormCompetitionTests.All(open).ToList();
                         ComboBox discipline = controls.OfType<ComboBox>().FirstOrDefault(x => x.Items.Contains("5.31 - Armbrust national"));
-                        if (proposal == null && discipline != null && watch.Elapsed < TimeSpan.FromSeconds(20))
+                        if (discipline == null) { proposal = controls.OfType<TextBox>().Select(x => x.Text).FirstOrDefault() ?? ""; return false; }
+                        if (proposal != null) return false;
+                        if (handled.Add(open))
                         {
-                            if (!handled.Add(open)) return;
                             discipline.SelectedItem = "5.31 - Armbrust national";
                             open.BeginInvoke(new Action(controls.OfType<Button>().Single(x => x.Text == W1800Text.T("Mannschaftsvorschlag")).PerformClick));
-                            return;
                         }
-                        if (discipline == null) proposal = controls.OfType<TextBox>().Select(x => x.Text).FirstOrDefault() ?? "";
-                        open.Close();
-                    };
-                    timer.Start();
-                    try { Call(form, "ShowW1800PerformanceCenter"); }
-                    finally { timer.Stop(); foreach (MobileSessionRecord session in sessions) data.MobileSessions.Remove(session); }
+                        return true;
+                    });
                 }
+                finally { foreach (MobileSessionRecord session in sessions) data.MobileSessions.Remove(session); }
                 Assert.Contains("1. Anna Bäcker | 5.31 - Armbrust national | 20 Schuss", proposal);
                 Assert.Contains("2. Bernd Kunz | 5.31 - Armbrust national | 20 Schuss", proposal);
                 Assert.DoesNotContain("30 Schuss", proposal);
