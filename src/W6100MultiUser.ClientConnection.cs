@@ -129,6 +129,9 @@ namespace ZenneRia
         {
             lock (clientRequestGate)
             {
+                // A connect that waited here behind one that succeeded keeps that session: a
+                // second HELLO would be refused and its failure would end the live session.
+                if (ClientConnectionHealthy) { message = StatusMessage; return true; }
                 return ConnectAutomaticallyCore(out message);
             }
         }

@@ -76,6 +76,9 @@ namespace ZenneRia.Tests
             network.GetField("lastServerAddress", Any).SetValue(null, "127.0.0.1");
             network.GetField("lastServerId", Any).SetValue(null, network.GetMethod("ComputeServerId", Any).Invoke(null, new[] { network.GetField("clientProtocolKey", Any).GetValue(null) }));
             if (!W6100MultiUser.SetClientEnabled(true, out message)) return "Anmeldung: " + message;
+            // The maintenance tick that found no connection while this one was made runs its own
+            // connect once the gate is free; the session must survive it.
+            W6100MultiUser.ConnectAutomatically(out message);
             try { return W6100MultiUser.TryAcquireParticipantLock(competitionId, participantId, out message) + ": " + message; }
             finally { W6100MultiUser.SetClientEnabled(false, out message); }
         }
